@@ -1,0 +1,46 @@
+using System.Globalization;
+using ZALVOLIX.Services;
+
+namespace ZALVOLIX.Services.Impl;
+
+/// <summary>
+/// Port of CAlibracion.cs DFI E2PROM read/write commands.
+/// </summary>
+public sealed class CalibrationService : ICalibrationService
+{
+    private readonly IKwpService _kwp;
+    private readonly IConfigurationService _config;
+
+    public CalibrationService(IKwpService kwpService, IConfigurationService configService)
+    {
+        _kwp = kwpService;
+        _config = configService;
+    }
+
+    public async Task<double> ReadDfiAsync(CancellationToken ct = default)
+    {
+        string raw = await _kwp.ReadDfiAsync(Port, ct);
+        // A reply that does not parse in invariant culture reads as 0.0, the same as a real zero.
+        return double.TryParse(raw, NumberStyles.Float, CultureInfo.InvariantCulture, out double v) ? v : 0.0;
+    }
+
+    public async Task<double> WriteDfiAsync(double dfiDegrees, CancellationToken ct = default)
+    {
+        // PidLoopMs is passed as the version argument.
+        int version = _config.Settings.PidLoopMs;
+        string raw = await _kwp.WriteDfiAsync(Port, (float)dfiDegrees, version, ct);
+        return double.TryParse(raw, NumberStyles.Float, CultureInfo.InvariantCulture, out double v) ? v : 0.0;
+    }
+
+    public async Task<double> WriteDfiAndRestartAsync(double dfiDegrees, CancellationToken ct = default)
+    {
+        int version = _config.Settings.PidLoopMs;
+        string raw = await _kwp.WriteDfiAndRestartAsync(Port, (float)dfiDegrees, version, ct);
+        return double.TryParse(raw, NumberStyles.Float, CultureInfo.InvariantCulture, out double v) ? v : 0.0;
+    }
+
+    /// <summary>
+    /// If no K-line port is found, the empty string is still passed to the KWP call.
+    /// </summary>
+    private string Port => _kwp.DetectKLinePort() ?? string.Empty;
+}

@@ -1,0 +1,19 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+
+namespace ZALVOLIX.ViewModels;
+
+public sealed partial class ResultRowViewModel : ObservableObject
+{
+    [ObservableProperty] private string _phaseName = string.Empty;
+    [ObservableProperty] private string _parameterName = string.Empty;
+    [ObservableProperty] private double _target;
+    [ObservableProperty] private double _tolerance;
+    [ObservableProperty] private double _average;
+    [ObservableProperty] private bool _passed;
+
+    /// <summary>
+    /// Computed from Passed, but only Passed raises change notification, so bindings aren't told
+    /// when this label changes.
+    /// </summary>
+    public string ResultLabel => Passed ? "PASS" : "FAIL";
+}
