@@ -12,4 +12,7 @@ public partial class ReportDialog
         // to the view.
         vm.RequestClose += Close;
     }
+
+    private void OnClientSelected(object sender, System.Windows.Controls.SelectionChangedEventArgs e) =>
+        ((ReportViewModel)DataContext).SelectClient((string)((System.Windows.Controls.ListBox)sender).SelectedItem);
 }
