@@ -9,6 +9,7 @@ using ZALVOLIX.Models;
 using ZALVOLIX.Services;
 using Microsoft.Extensions.DependencyInjection;
 using System.Windows.Threading;
+using Peak.Can.Basic;
 
 namespace ZALVOLIX.ViewModels
 {
@@ -67,6 +68,11 @@ namespace ZALVOLIX.ViewModels
         public PumpDefinition? CurrentPump => PumpIdentification.CurrentPump;
 
         private System.Threading.CancellationTokenSource? _testCts;
+
+        // The pump whose CAN parameters are registered, and the bit rate in use (the app starts the
+        // adapter at 500K).
+        private PumpDefinition? _pumpOnCan;
+        private TPCANBaudrate _canBaudrate = TPCANBaudrate.PCAN_BAUD_500K;
 
         // Refresh timer
         private DispatcherTimer? _refreshTimer;
@@ -151,7 +157,20 @@ namespace ZALVOLIX.ViewModels
             _bench.SetActivePump(pump);
 
             TestPanel.LoadAllTests(pump);
+            // The previous pump's IDs go first, or its parameter objects would keep the new pump's
+            // frames.
+            if (_pumpOnCan != null) _can.RemoveParameters(_pumpOnCan.ParametersById);
             _can.AddParameters(pump.ParametersById);
+            _pumpOnCan = pump;
+            // A pump on another bit rate is heard only once the bench and the adapter switch to it.
+            if (pump.CanBaudrate != _canBaudrate
+                && _config.Bench.ParametersByName.TryGetValue(BenchParameterNames.BaudRate, out var baudRate))
+            {
+                _bench.SetParameter(BenchParameterNames.BaudRate, pump.CanBaudrate == TPCANBaudrate.PCAN_BAUD_250K
+                    ? BaudrateSelection.Val250K : BaudrateSelection.Val500K);
+                _can.SwitchBaudrate(pump.CanBaudrate, baudRate.MessageId);
+                _canBaudrate = pump.CanBaudrate;
+            }
 
             // PumpControl is assigned in the constructor and never cleared here, so the
             // null-forgiving access holds once construction has finished.
@@ -227,10 +246,13 @@ namespace ZALVOLIX.ViewModels
             {
                 VerboseStatus = "Immobilizer unlock in progress...";
                 await _unlock.UnlockAsync(CurrentPump, _testCts.Token);
-                // If the operator stopped the test during unlock, the bench sequence is skipped;
-                // IsTestRunning is then left for OnTestFinished or StopTest paths to clear, since
-                // this method does not reset it.
-                if (_testCts.Token.IsCancellationRequested) return;
+                // If the operator stopped the test during unlock, the bench sequence is skipped and
+                // no TestFinished will come, so the run ends here.
+                if (_testCts.Token.IsCancellationRequested)
+                {
+                    IsTestRunning = false;
+                    return;
+                }
             }
 
             await _bench.RunTestsAsync(CurrentPump, _testCts.Token);
