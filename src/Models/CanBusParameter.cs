@@ -137,12 +137,13 @@ public class CanBusParameter
     /// </summary>
     public XElement ToXml()
     {
-        // This writes the identifier as "id", but FromXml reads "busid", and "send" and "type" are
-        // not written. Output from this method does not give back the same parameter when read by
-        // FromXml.
+        // This writes the bench form that ConfigurationService reads back: the identifier as "id"
+        // and the send flag. The pump form that FromXml reads names the identifier "busid" and has
+        // "type", which are not written.
         var element = new XElement(
             Name,
             new XAttribute("id", MessageId.ToString("X")),
+            new XAttribute("send", !IsReceive),
             new XAttribute("byteh", ByteH),
             new XAttribute("bytel", ByteL),
             new XAttribute("filter", Alpha),

@@ -1,5 +1,6 @@
 namespace ZALVOLIX.Models;
 
+using System.Globalization;
 using System.Xml.Linq;
 
 /// <summary>
@@ -60,15 +61,15 @@ public class SensorConfiguration
     {
         var sensor = new SensorConfiguration();
         // Each field falls back to its default if it is missing or does not parse. The doubles are
-        // parsed with the current culture.
+        // parsed invariantly, the form ToXml writes them in.
         TryParse(element.Attribute("num")?.Value, v => sensor.Number = short.Parse(v));
         TryParse(element.Attribute("name")?.Value, v => sensor.SensorName = v);
-        TryParse(element.Element("Gain")?.Value, v => sensor.Gain = double.Parse(v));
-        TryParse(element.Element("Offset")?.Value, v => sensor.Offset = double.Parse(v));
-        TryParse(element.Element("MinVolt")?.Value, v => sensor.MinVolt = double.Parse(v));
-        TryParse(element.Element("MaxVolt")?.Value, v => sensor.MaxVolt = double.Parse(v));
-        TryParse(element.Element("MinVal")?.Value, v => sensor.MinVal = double.Parse(v));
-        TryParse(element.Element("MaxVal")?.Value, v => sensor.MaxVal = double.Parse(v));
+        TryParse(element.Element("Gain")?.Value, v => sensor.Gain = double.Parse(v, CultureInfo.InvariantCulture));
+        TryParse(element.Element("Offset")?.Value, v => sensor.Offset = double.Parse(v, CultureInfo.InvariantCulture));
+        TryParse(element.Element("MinVolt")?.Value, v => sensor.MinVolt = double.Parse(v, CultureInfo.InvariantCulture));
+        TryParse(element.Element("MaxVolt")?.Value, v => sensor.MaxVolt = double.Parse(v, CultureInfo.InvariantCulture));
+        TryParse(element.Element("MinVal")?.Value, v => sensor.MinVal = double.Parse(v, CultureInfo.InvariantCulture));
+        TryParse(element.Element("MaxVal")?.Value, v => sensor.MaxVal = double.Parse(v, CultureInfo.InvariantCulture));
         return sensor;
     }
 
