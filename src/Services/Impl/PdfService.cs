@@ -91,10 +91,12 @@ public sealed class PdfService : IPdfService
     /// <summary>Writes lines down the page and starts a new page when one is full.</summary>
     private sealed class PageWriter
     {
-        public static readonly XFont Title = new("DejaVu Sans", 16, XFontStyle.Bold);
-        public static readonly XFont Heading = new("DejaVu Sans", 12, XFontStyle.Bold);
-        public static readonly XFont Bold = new("DejaVu Sans", 10, XFontStyle.Bold);
-        private static readonly XFont Text = new("DejaVu Sans", 10, XFontStyle.Regular);
+        /// <summary>A family that each system has installed.</summary>
+        private static readonly string Family = OperatingSystem.IsWindows() ? "Arial" : "DejaVu Sans";
+        public static readonly XFont Title = new(Family, 16, XFontStyle.Bold);
+        public static readonly XFont Heading = new(Family, 12, XFontStyle.Bold);
+        public static readonly XFont Bold = new(Family, 10, XFontStyle.Bold);
+        private static readonly XFont Text = new(Family, 10, XFontStyle.Regular);
 
         private readonly PdfDocument _document;
         private PdfPage _page = null!;
