@@ -102,7 +102,7 @@ static void load_unit(void)
         if (sscanf(line, "address %x", &a) == 1) {
             unit.address = (unsigned char)a;
         } else if (strncmp(line, "ident ", 6) == 0 && unit.ident_count < 16) {
-            snprintf(unit.ident[unit.ident_count++], sizeof unit.ident[0], "%s", line + 6);
+            snprintf(unit.ident[unit.ident_count++], sizeof unit.ident[0], "%.127s", line + 6);
         } else if (sscanf(line, "fault %x %x", &a, &b) == 2 && unit.fault_count < 64) {
             unit.fault_code[unit.fault_count] = (unsigned short)a;
             unit.fault_status[unit.fault_count++] = (unsigned char)b;
