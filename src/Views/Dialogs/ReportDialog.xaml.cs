@@ -13,6 +13,10 @@ public partial class ReportDialog
         vm.RequestClose += Close;
     }
 
-    private void OnClientSelected(object sender, System.Windows.Controls.SelectionChangedEventArgs e) =>
-        ((ReportViewModel)DataContext).SelectClient((string)((System.Windows.Controls.ListBox)sender).SelectedItem);
+    /// <summary>Refreshing the client list clears the selection; that keeps the name typed.</summary>
+    private void OnClientSelected(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+    {
+        if (((System.Windows.Controls.ListBox)sender).SelectedItem is string name)
+            ((ReportViewModel)DataContext).SelectClient(name);
+    }
 }
