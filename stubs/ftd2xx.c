@@ -82,9 +82,9 @@ static void unit_file(char *path, size_t size)
 {
     Dl_info info;
     dladdr((void *)unit_file, &info);
-    snprintf(path, size, "%s", info.dli_fname);
-    char *slash = strrchr(path, '/');
-    snprintf(slash ? slash + 1 : path, size - (slash ? (size_t)(slash + 1 - path) : 0), "ftd2xx_unit.txt");
+    const char *slash = strrchr(info.dli_fname, '/');
+    int folder = slash ? (int)(slash - info.dli_fname + 1) : 0;
+    snprintf(path, size, "%.*sftd2xx_unit.txt", folder, info.dli_fname);
 }
 
 static void load_unit(void)
