@@ -95,6 +95,32 @@ public class TestRunTests : IDisposable
     }
 
     [Fact]
+    public async Task RunTests_ACriticalFailureHaltsItsTest_AndUpWidensItsBand()
+    {
+        foreach (var test in _pump.Tests) (test.ConditioningTimeSec, test.MeasurementTimeSec) = (0, 0);
+        // The bench reaches each phase's speed; QOver 30, QDelivery 12 throughout.
+        _bench.PhaseChanged += name =>
+        {
+            int rpm = (int)_pump.Tests.SelectMany(t => t.Phases).First(p => p.Name == name).GetRpmSetpoint()!.Value;
+            PCANBasic.PutOnBus(0x0D, (byte)rpm, (byte)(rpm >> 8));
+        };
+        for (int i = 0; i < 1000; i++)
+            PCANBasic.PutOnBus(0x08, 0x68, 0x42, 0x00, 0xCF, 0x94, 0x02);
+        TestEnvironment.WaitUntil(() => _bench.ReadBenchParameter(BenchParameterNames.QDelivery) > 11.9);
+        bool? passed = null;
+        _bench.TestFinished += (_, allPassed) => passed = allPassed;
+
+        await _bench.RunTestsAsync(_pump, CancellationToken.None);
+
+        var wl = _panel.Tests[0].Phases;
+        Assert.Equal(["PASS", "FAIL", "–"], wl.Select(p => p.ResultText));
+        Assert.Null(_pump.Tests[0].Phases[2].Receives[0].Result);
+        // QOver 30 is outside 35 ± 4, but inside the band widened by the UP extension.
+        Assert.Equal("PASS", _panel.Tests[1].Phases[0].ResultText);
+        Assert.False(passed);
+    }
+
+    [Fact]
     public async Task StopTests_InterruptsTheRun_AndStopsTheBench()
     {
         // No bench speed comes, so the first phase waits for its rpm until stopped.
