@@ -20,12 +20,7 @@ public class CanTests : IDisposable
 
     public CanTests() => (_log, _config, _can, _bench) = TestEnvironment.Services();
 
-    public void Dispose()
-    {
-        _bench.StopPumpSender();
-        _can.Dispose();
-        PCANBasic.CarriesOemToken = false;
-    }
+    public void Dispose() => TestEnvironment.Release(_can, _bench);
 
     [Fact]
     public void Start_WritesBanner_LoadsSettingsBenchAndPumps_ConnectsAndReadsTheBench()

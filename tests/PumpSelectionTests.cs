@@ -18,11 +18,7 @@ public class PumpSelectionTests : IDisposable
 
     public PumpSelectionTests() => (_log, _config, _can, _bench) = TestEnvironment.Services();
 
-    public void Dispose()
-    {
-        _can.Dispose();
-        PCANBasic.CarriesOemToken = false;
-    }
+    public void Dispose() => TestEnvironment.Release(_can, _bench);
 
     [Fact]
     public void LoadPump_GivesParametersTests_WithWlMergedIntoF_AndTheStatusTables()

@@ -47,6 +47,14 @@ internal static class TestEnvironment
         return (log, config, can, new BenchService(can, config, log));
     }
 
+    /// <summary>Undoes Services and ConnectWithToken: senders stopped, channel released, no token.</summary>
+    public static void Release(PcanAdapter can, BenchService bench)
+    {
+        bench.StopPumpSender();
+        can.Dispose();
+        PCANBasic.CarriesOemToken = false;
+    }
+
     /// <summary>Connects as MainViewModel.ConnectCan does, on an adapter that carries the OEM token.</summary>
     public static void ConnectWithToken(PcanAdapter can, ConfigurationService config)
     {

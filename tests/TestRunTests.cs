@@ -34,12 +34,7 @@ public class TestRunTests : IDisposable
         _bench.PhaseCompleted += _panel.SetPhaseResult;
     }
 
-    public void Dispose()
-    {
-        _bench.StopPumpSender();
-        _can.Dispose();
-        PCANBasic.CarriesOemToken = false;
-    }
+    public void Dispose() => TestEnvironment.Release(_can, _bench);
 
     [Fact]
     public void TestPanel_ChoosesPhasesForTheRun()
