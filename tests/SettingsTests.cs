@@ -53,25 +53,40 @@ public class SettingsTests
     }
 
     [Fact]
-    public void BenchParameterEditor_AppliesTheFields_AndSaveSettingsKeepsThem()
+    public void BenchParameterEditor_AppliesTheFields_AndSaveSettingsKeepsThem_UnderADecimalCommaCulture()
     {
-        TestEnvironment.ResetConfig(withSamples: false);
-        var config = new ConfigurationService(_log);
-        var qOver = config.Bench.ParametersByName[BenchParameterNames.QOver];
-        var editor = new BenchConfigViewModel();
-        editor.LoadParameter(qOver);
-        Assert.Equal(("8", "2", "0", "0.51"), (editor.MessageIdHex, editor.ByteH, editor.ByteL, editor.P2));
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("es-ES");
+        try
+        {
+            TestEnvironment.ResetConfig(withSamples: false);
+            var config = new ConfigurationService(_log);
+            var qDelivery = config.Bench.ParametersByName[BenchParameterNames.QDelivery];
+            string unchanged = qDelivery.ToXml().ToString();
+            var editor = new BenchConfigViewModel();
+            editor.LoadParameter(qDelivery);
+            Assert.True(editor.ApplyToParameter(qDelivery));
+            Assert.Equal(unchanged, qDelivery.ToXml().ToString());
 
-        editor.MessageIdHex = "1A";
-        editor.ByteH = "4";
-        editor.P2 = "0.6";
-        Assert.True(editor.ApplyToParameter(qOver));
-        config.SaveBench();
-        editor.P3 = "x";
+            var qOver = config.Bench.ParametersByName[BenchParameterNames.QOver];
+            editor.LoadParameter(qOver);
+            Assert.Equal(("8", "2", "0", "0.51"), (editor.MessageIdHex, editor.ByteH, editor.ByteL, editor.P2));
 
-        Assert.False(editor.ApplyToParameter(qOver));
-        var saved = new ConfigurationService(_log).Bench.ParametersByName[BenchParameterNames.QOver];
-        Assert.Equal((0x1Au, (ushort)4, 0.6, 1E-06), (saved.MessageId, saved.ByteH, saved.P2, saved.P3));
+            editor.MessageIdHex = "1A";
+            editor.ByteH = "4";
+            editor.P2 = "0.6";
+            Assert.True(editor.ApplyToParameter(qOver));
+            config.SaveBench();
+            editor.P3 = "x";
+
+            Assert.False(editor.ApplyToParameter(qOver));
+            var saved = new ConfigurationService(_log).Bench.ParametersByName[BenchParameterNames.QOver];
+            Assert.Equal((0x1Au, (ushort)4, 0.6, 1E-06), (saved.MessageId, saved.ByteH, saved.P2, saved.P3));
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
     }
 
     [Fact]

@@ -33,16 +33,17 @@ public sealed partial class BenchConfigViewModel : ObservableObject
         MessageIdHex = parameter.ID.ToString("X");
         ByteH = parameter.ByteH.ToString();
         ByteL = parameter.ByteL.ToString();
-        Alpha = parameter.Alpha.ToString();
+        // Alpha and P1 to P6 are written in the invariant culture, the form ApplyToParameter reads.
+        Alpha = parameter.Alpha.ToString(CultureInfo.InvariantCulture);
         // The editor shows the positive flag, so the stored value is inverted here and again when
         // applied.
         FormulaEnabled = !parameter.DisableCalibration;
-        P1 = parameter.P1.ToString();
-        P2 = parameter.P2.ToString();
-        P3 = parameter.P3.ToString();
-        P4 = parameter.P4.ToString();
-        P5 = parameter.P5.ToString();
-        P6 = parameter.P6.ToString();
+        P1 = parameter.P1.ToString(CultureInfo.InvariantCulture);
+        P2 = parameter.P2.ToString(CultureInfo.InvariantCulture);
+        P3 = parameter.P3.ToString(CultureInfo.InvariantCulture);
+        P4 = parameter.P4.ToString(CultureInfo.InvariantCulture);
+        P5 = parameter.P5.ToString(CultureInfo.InvariantCulture);
+        P6 = parameter.P6.ToString(CultureInfo.InvariantCulture);
     }
 
     /// <summary>
