@@ -44,10 +44,13 @@ public class RuleTests
         var received = new CanBusParameter { P1 = 0, P2 = 2.03, P3 = 1E-06, P4 = 0, IsReceive = true, Value = 169167 };
         var identity = new CanBusParameter { IsReceive = true, Value = 42, P1 = 5 };
         identity.SetIdentityCalibration();
+        var offset = new CanBusParameter { P1 = 2, P2 = 1, P3 = 0.5, P4 = 1, P5 = 3, P6 = 0.25, Value = 4 };
+        var offsetRead = new CanBusParameter { P1 = 2, P2 = 1, P3 = 0.5, P4 = 1, P5 = 3, P6 = 0.25, IsReceive = true, Value = offset.GetTransmitValue() };
 
         Assert.Equal(7, sent.GetTransmitValue());
         Assert.Equal(12, received.GetTransformResult(), 3);
         Assert.Equal(42, identity.GetTransformResult());
+        Assert.Equal(4, offsetRead.GetTransformResult(), 10);
     }
 
     [Fact]

@@ -50,7 +50,7 @@ public class CanBusParameter
         {
             // The divisor can reach zero for some coefficient sets, and then the double result is
             // infinity or NaN rather than an exception.
-            return (-P2 - P3 * P5 - P4 * P6 + (P4 * Value)) / (P1 + P3 * P5 + (P3 * P6) - (P3 * Value));
+            return (-P2 - P4 * P5 - P4 * P6 + (P4 * Value)) / (P1 + P3 * P5 + (P3 * P6) - (P3 * Value));
         }
 
         // Transmit form is (P1*v+P2)/(P3*v+P4)+P5+P6. For example, P1=2, P2=1, P3=0, P4=1 with v=3
