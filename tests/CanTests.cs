@@ -180,7 +180,7 @@ public class CanTests : IDisposable
         {
             var frames = PCANBasic.TakeWrittenFrames().Where(f => f.ID == 0x200).ToList();
             seen.AddRange(frames.Select(f => f.DATA[0] | f.DATA[1] << 8));
-            return frames.Any(f => f.DATA[0] >= 39 && f.DATA[2] == 10);
+            return frames.Any(f => (f.DATA[0] | f.DATA[1] << 8) == 40 && f.DATA[2] == 10);
         });
         Assert.True(seen.First() < 39, "me ramps up towards its target");
 
@@ -188,6 +188,6 @@ public class CanTests : IDisposable
         Thread.Sleep(50);
 
         Assert.Equal(130, control.MeMax);
-        Assert.All(PCANBasic.TakeWrittenFrames().Where(f => f.ID == 0x200), f => Assert.InRange(f.DATA[0], 39, 40));
+        Assert.All(PCANBasic.TakeWrittenFrames().Where(f => f.ID == 0x200), f => Assert.Equal(40, f.DATA[0]));
     }
 }

@@ -302,9 +302,7 @@ namespace ZALVOLIX.Services.Impl
                 // value 0 and target 10, the values are 1.0, 1.9, 2.71 and so on, approaching the
                 // target but never overshooting it.
                 double step = me.Alpha * 0.2;
-                // Rounding to 4 decimals lets the value settle exactly on the target once the step
-                // drops below 0.00005.
-                me.Value = Math.Round(me.Value + step * (_targetMe - me.Value), 4);
+                me.Value = Ramp(me.Value, _targetMe, step);
                 _can.SendMessageById(me.MessageId);
             }
 
@@ -320,9 +318,19 @@ namespace ZALVOLIX.Services.Impl
             {
                 // mepi ramps at the full Alpha with no 0.2 factor, so with the same Alpha it moves
                 // five times faster than me.
-                mepi.Value = Math.Round(mepi.Value + mepi.Alpha * (_targetPreIn - mepi.Value), 4);
+                mepi.Value = Ramp(mepi.Value, _targetPreIn, mepi.Alpha);
                 _can.SendMessageById(mepi.MessageId);
             }
+        }
+
+        /// <summary>
+        /// Moves the value by rate × the gap to the target, rounded to 4 decimals. Once that move
+        /// rounds to nothing the value takes the target, so it settles exactly on it.
+        /// </summary>
+        private static double Ramp(double value, double target, double rate)
+        {
+            double next = Math.Round(value + rate * (target - value), 4);
+            return next == value ? target : next;
         }
 
         /// <summary>
