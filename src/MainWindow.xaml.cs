@@ -35,7 +35,9 @@ public partial class MainWindow : Window
 
     private void OnReportClick(object sender, RoutedEventArgs e)
     {
-        var report = new ReportViewModel(_config);
+        // The dialog starts from the current operator and client, so OK keeps what isn't changed.
+        var report = new ReportViewModel(_config) { OperatorName = _main.OperatorName };
+        report.SelectClient(_main.ClientName);
         new ReportDialog(report) { Owner = this }.ShowDialog();
         if (!report.Accepted) return;
         _main.OperatorName = report.OperatorName;

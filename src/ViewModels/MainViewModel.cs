@@ -36,7 +36,9 @@ namespace ZALVOLIX.ViewModels
 
         // ── Observable properties ────────────────────────────────
         [ObservableProperty] private string _canStatusText = "Disconnected";
-        [ObservableProperty] private bool _isCanConnected;
+        [ObservableProperty]
+        [NotifyCanExecuteChangedFor(nameof(StartTestCommand))]
+        private bool _isCanConnected;
         [ObservableProperty] private double _benchRpm;
         [ObservableProperty] private double _tempIn;
         [ObservableProperty] private double _tempOut;
@@ -56,6 +58,7 @@ namespace ZALVOLIX.ViewModels
         [ObservableProperty]
         [NotifyCanExecuteChangedFor(nameof(StartTestCommand))]
         [NotifyCanExecuteChangedFor(nameof(StopTestCommand))]
+        [NotifyCanExecuteChangedFor(nameof(GenerateReportCommand))]
         private bool _isTestRunning;
         [ObservableProperty] private bool _lastTestSuccess;
         [ObservableProperty] private string _currentPhaseName = string.Empty;
@@ -373,6 +376,10 @@ namespace ZALVOLIX.ViewModels
             Temp4 = _bench.ReadBenchParameter("T4");
             QDelivery = _bench.ReadBenchParameter("QDelivery");
             QOver = _bench.ReadBenchParameter("QOver");
+            // The active phase's indicators show the measured values; with no active phase they are
+            // dropped.
+            TestPanel.UpdateLiveIndicator("QDelivery", QDelivery);
+            TestPanel.UpdateLiveIndicator("QOver", QOver);
             Pressure = _bench.ReadBenchParameter("Pressure");
             PsgEncoderValue = _bench.ReadBenchParameter("PSGEncoderValue");
 
@@ -435,11 +442,8 @@ namespace ZALVOLIX.ViewModels
                               : success ? "PASS" : "FAIL";
                 TestPanel.IsRunning = false;
                 _bench.StopPumpSender();
-                // IsTestRunning already notifies start and stop, but report availability also
-                // depends on it and only updates through this explicit call.
                 StartTestCommand.NotifyCanExecuteChanged();
                 StopTestCommand.NotifyCanExecuteChanged();
-                GenerateReportCommand.NotifyCanExecuteChanged();
                 // Results are loaded only for a run that completed; an interrupted run leaves the
                 // result view cleared from OnTestStarted.
                 if (!interrupted && CurrentPump != null)
