@@ -56,6 +56,10 @@ public class CanTests : IDisposable
         TestEnvironment.ConnectWithToken(_can, _config);
         Assert.True(_can.IsConnected);
 
+        // Connecting again while connected leaves one read thread.
+        Assert.True(_can.Connect());
+        TestEnvironment.WaitUntil(() => ReadThreads() == 1);
+
         _can.Disconnect();
         PCANBasic.PutOnBus(0x0D, 0xEE, 0x02);
         Thread.Sleep(50);
@@ -121,12 +125,14 @@ public class CanTests : IDisposable
         PCANBasic.PutOnBus(0x0D, 0xEE, 0x02);
         PCANBasic.PutOnBus(0x40, 0x02);
         TestEnvironment.WaitUntil(() => qDelivery.Value == 2);
-        PCANBasic.PutOnBus(0x0D, 0x01, 0x00);
+        // BenchRPM 1 is held, and Pressure later in the same frame is still read.
+        PCANBasic.PutOnBus(0x0D, 0x01, 0x00, 0x00, 0x00, 0x00, 0x07);
         PCANBasic.PutOnBus(0x40, 0xF4, 0x01);
         PCANBasic.PutOnBus(0x40, 0x03);
         TestEnvironment.WaitUntil(() => qDelivery.Value == 3);
 
         Assert.Equal(750, benchRpm.Value);
+        Assert.Equal(7, _bench.ReadBenchParameter(BenchParameterNames.Pressure));
     }
 
     [Fact]
@@ -190,4 +196,11 @@ public class CanTests : IDisposable
         Assert.Equal(130, control.MeMax);
         Assert.All(PCANBasic.TakeWrittenFrames().Where(f => f.ID == 0x200), f => Assert.Equal(40, f.DATA[0]));
     }
+
+    /// <summary>The process's threads named as the adapter names its read thread.</summary>
+    private static int ReadThreads() => Directory.GetDirectories("/proc/self/task").Count(task =>
+    {
+        try { return File.ReadAllText(Path.Combine(task, "comm")).Trim() == "CAN-Read"; }
+        catch (IOException) { return false; }
+    });
 }

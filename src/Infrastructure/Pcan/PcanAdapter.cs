@@ -48,21 +48,22 @@ public sealed class PcanAdapter : ICanService, IDisposable
     // Background read thread
     private Thread? _readThread;
     /// <summary>
-    /// Created anew by each StartReadThread. It stays null until the first successful Connect,
-    /// which is why Dispose uses a null-conditional call.
+    /// Created anew by each StartReadThread, which disposes the one before. It stays null until the
+    /// first successful Connect, which is why Dispose uses a null-conditional call.
     /// </summary>
     private AutoResetEvent _receiveEvent = null!;
     /// <summary>
     /// Starts true so IsConnected reports false before any Connect. Every stop path sets it, and
-    /// the read loop checks it between reads.
+    /// the read loop checks it between reads, together with whether a later Connect has replaced
+    /// its thread.
     /// </summary>
     private volatile bool _stopRead = true;
 
     // Parameter map: CAN ID → list of parameters whose packet lives at that ID.
     private Dictionary<uint, List<CanBusParameter>> _parameterMap = new();
     /// <summary>
-    /// Guards only swapping the map reference and the Add/Remove edits. Readers copy the reference
-    /// under the lock and then iterate outside it.
+    /// Guards swapping the map reference, the Add/Remove edits and the readers' lookups. Readers
+    /// look up their ID under the lock and then iterate the found list outside it.
     /// </summary>
     private readonly object _mapLock = new();
 
@@ -304,14 +305,14 @@ public sealed class PcanAdapter : ICanService, IDisposable
     /// <param name="messageId">CAN identifier.</param>
     public void SendMessageById(uint messageId)
     {
-        Dictionary<uint, List<CanBusParameter>> map;
-        // Take the reference under the lock and send from the copy, so a concurrent SetParameters
-        // cannot swap the map mid-pack.
-        lock (_mapLock) { map = _parameterMap; }
+        List<CanBusParameter>? entry;
+        // Look the ID up under the lock, so a concurrent SetParameters, AddParameters or
+        // RemoveParameters cannot change the map mid-lookup.
+        lock (_mapLock) { _parameterMap.TryGetValue(messageId, out entry); }
 
         // An unknown or empty ID sends nothing at all. This also means SwitchBaudrate sends no
         // notice when its message ID is not registered.
-        if (!map.TryGetValue(messageId, out var entry) || entry.Count == 0) return;
+        if (entry is null || entry.Count == 0) return;
 
         var msg = new TPCANMsg
         {
@@ -371,8 +372,10 @@ public sealed class PcanAdapter : ICanService, IDisposable
     {
         // Cleared before the thread starts so its loop does not exit immediately.
         _stopRead    = false;
+        _receiveEvent?.Dispose();
         _receiveEvent = new AutoResetEvent(false);
-        // Background thread, so it does not keep the process alive on exit.
+        // Background thread, so it does not keep the process alive on exit. A thread left from an
+        // earlier Connect sees that it is no longer _readThread and leaves its loop.
         _readThread   = new Thread(ReadThreadEntry)
         {
             IsBackground = true,
@@ -407,7 +410,7 @@ public sealed class PcanAdapter : ICanService, IDisposable
     /// </summary>
     private void DrainMessageQueue()
     {
-        while (!_stopRead)
+        while (!_stopRead && _readThread == Thread.CurrentThread)
         {
             var status = ReadOnce();
             // ILLOPERATION ends the loop for good and makes IsConnected false. Other errors are
@@ -454,7 +457,7 @@ public sealed class PcanAdapter : ICanService, IDisposable
         } while (status != TPCANStatus.PCAN_ERROR_QRCVEMPTY
                  && status != TPCANStatus.PCAN_ERROR_BUSHEAVY
                  && status != TPCANStatus.PCAN_ERROR_ILLOPERATION
-                 && !_stopRead);
+                 && !_stopRead && _readThread == Thread.CurrentThread);
 
         // BUSHEAVY ends the burst early, so the outer loop reports it and sleeps before reading
         // again.
@@ -473,12 +476,11 @@ public sealed class PcanAdapter : ICanService, IDisposable
     {
         if (frame.ID == 0) return; // ignore invalid frames
 
-        Dictionary<uint, List<CanBusParameter>> map;
-        // Same pattern as sending: copy the reference under the lock, then read the map outside
-        // it.
-        lock (_mapLock) { map = _parameterMap; }
+        List<CanBusParameter>? entries;
+        // Same pattern as sending: look the ID up under the lock, then read its list outside it.
+        lock (_mapLock) { _parameterMap.TryGetValue(frame.ID, out entries); }
 
-        if (!map.TryGetValue(frame.ID, out var entries))
+        if (entries is null)
         {
             return; // not a frame we observe
         }
@@ -523,14 +525,13 @@ public sealed class PcanAdapter : ICanService, IDisposable
                 if (double.IsInfinity(param.Value)) param.Value = 0;
             }
 
-            // A BenchRPM reading of 1 keeps the previous value and ends
-            // decoding of this frame.
+            // A BenchRPM reading of 1 keeps the previous value.
             if (param.Name == "BenchRPM" && param.Value == 1)
             {
-                // The return skips smoothing and NeedsUpdate for BenchRPM and leaves the later
-                // parameters in this list undecoded for this frame.
+                // Skips smoothing and NeedsUpdate for BenchRPM only; the later parameters in this
+                // list are still decoded from this frame.
                 param.Value = oldValue;
-                return;
+                continue;
             }
 
             // Suppress single-frame QDelivery spikes of more than 100x the
