@@ -4,7 +4,7 @@ namespace ZALVOLIX.Tests;
 
 /// <summary>
 /// The rules the jobs rest on: result evaluation, calibration transforms, the RPM–voltage lookup,
-/// the ECU text split and the test definitions' XML round trip.
+/// the ECU text split and the XML round trip of test definitions and CAN parameters.
 /// </summary>
 public class RuleTests
 {
@@ -91,7 +91,9 @@ public class RuleTests
         test.Phases.Add(phase);
 
         var copy = TestDefinition.FromXml(test.ToXml());
+        var parameter = new CanBusParameter { Name = "Status", MessageId = 0x301, ByteH = 1, Type = 2, IsReceive = true, P1 = 2, P4 = 1, Alpha = 0.5 };
 
         Assert.Equivalent(test, copy);
+        Assert.Equivalent(parameter, CanBusParameter.FromXml(parameter.ToXml()));
     }
 }

@@ -83,12 +83,13 @@ public class CanBusParameter
     /// </summary>
     public static CanBusParameter FromXml(XElement xe)
     {
-        // busid is read as hex without a prefix, so "1A0" becomes 416. A missing "send" attribute,
-        // or any value other than "true", makes the parameter a received one.
+        // busid is read as hex without a prefix, so "1A0" becomes 416; without busid, the "id" that
+        // ToXml writes is read. A missing "send" attribute, or any value other than "true", makes
+        // the parameter a received one.
         var parameter = new CanBusParameter
         {
             Name = xe.Name.LocalName,
-            MessageId = uint.Parse(xe.Attribute("busid")?.Value ?? "0", NumberStyles.HexNumber),
+            MessageId = uint.Parse(xe.Attribute("busid")?.Value ?? xe.Attribute("id")?.Value ?? "0", NumberStyles.HexNumber),
             ByteH = ushort.Parse(xe.Attribute("byteh")?.Value ?? "0"),
             ByteL = ushort.Parse(xe.Attribute("bytel")?.Value ?? "0"),
             Type = int.Parse(xe.Attribute("type")?.Value ?? "0"),
@@ -138,12 +139,12 @@ public class CanBusParameter
     public XElement ToXml()
     {
         // This writes the bench form that ConfigurationService reads back: the identifier as "id"
-        // and the send flag. The pump form that FromXml reads names the identifier "busid" and has
-        // "type", which are not written.
+        // and the send flag. FromXml reads it back too, with the type.
         var element = new XElement(
             Name,
             new XAttribute("id", MessageId.ToString("X")),
             new XAttribute("send", !IsReceive),
+            new XAttribute("type", Type),
             new XAttribute("byteh", ByteH),
             new XAttribute("bytel", ByteL),
             new XAttribute("filter", Alpha),

@@ -77,11 +77,15 @@ public class PhaseDefinition
     /// </summary>
     public void ClearResults()
     {
-        // Only received results are reset. Success and ErrorBits are left unchanged.
+        // The received results, the pass flag and the recorded status bits are reset, so a rerun
+        // starts as a new phase does.
         foreach (var parameter in this.Receives)
         {
             parameter.Result = null;
         }
+
+        this.Success = true;
+        this.ErrorBits.Clear();
     }
 
     /// <summary>
