@@ -102,6 +102,8 @@ public class KlineTests : IDisposable
 
         Assert.Equal("0", info[KlineKeys.Result]);
         Assert.Contains("No byte came", info[KlineKeys.ConnectError]);
+        // The DFI read fails too, and is not taken for a zero angle.
+        Assert.True(double.IsNaN(await new CalibrationService(_kwp, new ConfigurationService(new AppLogger())).ReadDfiAsync()));
     }
 
     [Fact]

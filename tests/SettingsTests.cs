@@ -26,6 +26,7 @@ public class SettingsTests
             config.Settings.CompanyName = "Bombas Sur";
             config.Settings.TempMax = 50;
             config.Settings.ToleranceUpExtension = 0.12;
+            config.Settings.LastRotationDirection = 2;
             config.Settings.Relations = [new RpmVoltageRelation(0.18, 300), new RpmVoltageRelation(0.05, 600)];
             config.Settings.Sensors[1] = SensorConfiguration.DefaultPressureSensor();
             config.Settings.Sensors[2] = new SensorConfiguration { Number = 2, SensorName = "Flow", Gain = 1.5, MaxVal = 7.25 };
@@ -36,7 +37,7 @@ public class SettingsTests
             config.SaveBench();
             var next = new ConfigurationService(_log);
 
-            Assert.Equal(("Bombas Sur", 50, 0.12), (next.Settings.CompanyName, next.Settings.TempMax, next.Settings.ToleranceUpExtension));
+            Assert.Equal(("Bombas Sur", 50, 0.12, (short)2), (next.Settings.CompanyName, next.Settings.TempMax, next.Settings.ToleranceUpExtension, next.Settings.LastRotationDirection));
             Assert.Equal([(300, 0.18), (600, 0.05)], next.Settings.Relations.Select(r => (r.Rpm, r.Voltage)));
             Assert.Equivalent(config.Settings.Sensors, next.Settings.Sensors);
             Assert.Equal(-4.1, next.Settings.Sensors[1].Offset);
@@ -45,6 +46,9 @@ public class SettingsTests
                 Assert.Equivalent(saved, next.Bench.ParametersByName[saved.Name]);
             Assert.False(next.Bench.ParametersByName[BenchParameterNames.Rpm].IsReceive);
             Assert.Equal(config.Bench.Relays.Keys, next.Bench.Relays.Keys);
+            // Without config.xml the sensors are still read from their own file.
+            File.Delete(Path.Combine(TestEnvironment.ConfigFolder, "config.xml"));
+            Assert.Equivalent(config.Settings.Sensors, new ConfigurationService(_log).Settings.Sensors);
         }
         finally
         {

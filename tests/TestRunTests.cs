@@ -131,6 +131,11 @@ public class TestRunTests : IDisposable
         Assert.Equal("Idle delivery", _panel.StatusText);
         Assert.False(_panel.Tests[0].Phases[0].IsPassed || _panel.Tests[0].Phases[0].IsFailed);
         Assert.Contains(PCANBasic.TakeWrittenFrames(), f => f.ID == 0x0A && f.DATA[0] == 0 && f.DATA[1] == 0);
+
+        // A run ended by the caller's token instead also stops the bench after its phase's speed.
+        _config.Settings.Relations = [new RpmVoltageRelation(3, 500)];
+        await _bench.RunTestsAsync(_pump, new CancellationTokenSource(2500).Token);
+        Assert.Equal([3, 0], PCANBasic.TakeWrittenFrames().Where(f => f.ID == 0x0A).Select(f => (int)f.DATA[0]));
     }
 
     [Fact]

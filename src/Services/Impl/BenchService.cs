@@ -456,8 +456,10 @@ namespace ZALVOLIX.Services.Impl
         public async Task RunTestsAsync(PumpDefinition pump, CancellationToken ct)
         {
             _running = true;
-            // Replaced on each run and never disposed. A second concurrent run would overwrite the
+            // Replaced on each run, which disposes the previous run's source and so its
+            // registration on that caller's token. A second concurrent run would overwrite the
             // source that StopTests cancels.
+            _cts?.Dispose();
             _cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
 
             try
@@ -491,11 +493,14 @@ namespace ZALVOLIX.Services.Impl
             }
             catch (OperationCanceledException)
             {
+                // A run ended by the caller's token, not StopTests, stops the bench motor here.
+                SetRpm(0);
                 TestFinished?.Invoke(true, false);
             }
             catch (Exception ex)
             {
                 _log.Error(LogId, $"RunTestsAsync exception: {ex}");
+                SetRpm(0);
                 TestFinished?.Invoke(true, false);
             }
             finally
@@ -797,8 +802,8 @@ namespace ZALVOLIX.Services.Impl
                 {
                     ct.ThrowIfCancellationRequested();
                     VerboseMessage?.Invoke($"{phase.Name} — Conditioning... {test.ConditioningTimeSec - i}s");
-                    // Each conditioning step waits 2 s, so this lasts twice ConditioningTimeSec.
-                    await Task.Delay(2000, ct);
+                    // Each conditioning step waits the 1 s that the countdown shows.
+                    await Task.Delay(1000, ct);
                 }
 
                 await MeasurePhaseAsync(test, phase, ct);

@@ -20,8 +20,9 @@ public sealed class CalibrationService : ICalibrationService
     public async Task<double> ReadDfiAsync(CancellationToken ct = default)
     {
         string raw = await _kwp.ReadDfiAsync(Port, ct);
-        // A reply that does not parse in invariant culture reads as 0.0, the same as a real zero.
-        return double.TryParse(raw, NumberStyles.Float, CultureInfo.InvariantCulture, out double v) ? v : 0.0;
+        // A reply that does not parse in invariant culture, such as the KWP service's error text,
+        // reads as NaN, so a failure is never taken for a real zero.
+        return double.TryParse(raw, NumberStyles.Float, CultureInfo.InvariantCulture, out double v) ? v : double.NaN;
     }
 
     public async Task<double> WriteDfiAsync(double dfiDegrees, CancellationToken ct = default)
@@ -29,14 +30,14 @@ public sealed class CalibrationService : ICalibrationService
         // PidLoopMs is passed as the version argument.
         int version = _config.Settings.PidLoopMs;
         string raw = await _kwp.WriteDfiAsync(Port, (float)dfiDegrees, version, ct);
-        return double.TryParse(raw, NumberStyles.Float, CultureInfo.InvariantCulture, out double v) ? v : 0.0;
+        return double.TryParse(raw, NumberStyles.Float, CultureInfo.InvariantCulture, out double v) ? v : double.NaN;
     }
 
     public async Task<double> WriteDfiAndRestartAsync(double dfiDegrees, CancellationToken ct = default)
     {
         int version = _config.Settings.PidLoopMs;
         string raw = await _kwp.WriteDfiAndRestartAsync(Port, (float)dfiDegrees, version, ct);
-        return double.TryParse(raw, NumberStyles.Float, CultureInfo.InvariantCulture, out double v) ? v : 0.0;
+        return double.TryParse(raw, NumberStyles.Float, CultureInfo.InvariantCulture, out double v) ? v : double.NaN;
     }
 
     /// <summary>

@@ -284,15 +284,13 @@ public sealed class ConfigurationService : IConfigurationService
     private void LoadSettings()
     {
         // _settings is assigned before any parsing, so a missing, empty or malformed config.xml
-        // still leaves Settings non-null with defaults. The three loaders at the end run only when
-        // config.xml exists.
+        // still leaves Settings non-null with defaults. Without config.xml an empty root is read,
+        // so every value keeps its default and the three loaders at the end still run.
         _settings = new AppSettings();
-        if (!File.Exists(ConfigXml)) return;
 
         try
         {
-            var doc  = XDocument.Load(ConfigXml);
-            var root = doc.Root!;
+            var root = File.Exists(ConfigXml) ? XDocument.Load(ConfigXml).Root! : new XElement("Config");
 
             // Each field is optional. A missing or unparsable element keeps the AppSettings
             // default, and TryInt/TryDouble/TryBool/TryString never throw.
@@ -318,6 +316,7 @@ public sealed class ConfigurationService : IConfigurationService
             TryInt    (root, "MaxRpm",                v => _settings.MaxRpm                 = v);
             TryBool   (root, "RightRelayValue",       v => _settings.RightRelayValue        = v);
             TryBool   (root, "DefaultIgnoreTin",      v => _settings.DefaultIgnoreTin       = v);
+            TryInt    (root, "LastRotationDir",       v => _settings.LastRotationDirection  = (short)v);
             TryInt    (root, "DaysKeepLogs",          v => _settings.DaysKeepLogs           = v);
             TryString (root, "CompanyName",           v => _settings.CompanyName            = v);
             TryString (root, "CompanyInfo",           v => _settings.CompanyInfo            = v);
@@ -329,9 +328,10 @@ public sealed class ConfigurationService : IConfigurationService
         catch (Exception ex) { _log.Error(LogId, "LoadSettings failed: " + ex.Message); }
 
         // These run after the main parse even if it threw, so sensors, clients and alarms come
-        // from their own files regardless of a bad config.xml.
+        // from their own files regardless of a bad config.xml. Clients already read through the
+        // Clients property are kept with their unsaved changes.
         LoadSensors();
-        LoadClients();
+        if (_clients is null) LoadClients();
         LoadAlarms();
     }
 

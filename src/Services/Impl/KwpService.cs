@@ -169,9 +169,9 @@ public sealed class KwpService : IKwpService
             kwp.KeepAlive();
 
             // This address is derived from device data and can be 0 if the reply is too short.
-            // ReadRomString is still called with it.
+            // Address 0 is treated as "not found" and yields an empty model index.
             ushort custAddr = ReadCustomerChangeAddress(kwp, pumpVersion);
-            string modelIndex = ReadRomString(kwp, custAddr, 6);
+            string modelIndex = custAddr != 0 ? ReadRomString(kwp, custAddr, 6) : string.Empty;
 
             // Read pump ident
             Report(80, "Reading pump identifier...");
@@ -345,14 +345,14 @@ public sealed class KwpService : IKwpService
                 kwp.KeepAlive();
                 kwp.EndCommunication();
                 Report(100, "Done.");
-                // The invariant-culture string uses '.' as the decimal point. On any error this
-                // returns "0", which looks the same as a genuine zero reading.
+                // The invariant-culture string uses '.' as the decimal point. Errors are returned
+                // as text starting "Error:", which no caller takes for a reading.
                 return dfi.ToString(CultureInfo.InvariantCulture);
             }
             catch (Exception ex)
             {
                 _log.Error(LogId, $"ReadDfi: {ex.Message}");
-                return "0";
+                return $"Error: {ex.Message}";
             }
             finally
             {
@@ -368,8 +368,8 @@ public sealed class KwpService : IKwpService
 
     public async Task<string> WriteDfiAndRestartAsync(string port, float dfi, int version, CancellationToken ct = default)
     {
-        // WriteDfiInternal never throws and returns "0" on failure. The disconnect and reconnect
-        // events below therefore fire even when the write failed.
+        // WriteDfiInternal never throws and returns error text on failure. The disconnect and
+        // reconnect events below therefore fire even when the write failed.
         var result = await Task.Run(() => WriteDfiInternal(port, dfi, version, closeSession: true), ct);
 
         // Request pump disconnect, then reconnect after a short delay
@@ -460,7 +460,8 @@ public sealed class KwpService : IKwpService
             kwp.SendCustom([24, 0, 3, 255, 255]);
             kwp.KeepAlive();
             // The result string comes from this read-back, not from the requested value. It
-            // returns "0" if the read fails or no EEPROM response packet arrives.
+            // returns "0" if no EEPROM response packet arrives, and error text if the session
+            // fails.
             var readBack = kwp.SendCustom([25, 2, 0, 68]);
             foreach (var p in readBack)
             {
@@ -481,6 +482,7 @@ public sealed class KwpService : IKwpService
         catch (Exception ex)
         {
             _log.Error(LogId, $"WriteDfi: {ex.Message}");
+            return $"Error: {ex.Message}";
         }
         finally
         {
