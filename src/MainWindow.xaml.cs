@@ -81,7 +81,7 @@ public partial class MainWindow : Window
     {
         if (BenchParameterList.SelectedItem is not CanBusParameter parameter) return;
         if (!_benchParameter.ApplyToParameter(parameter))
-            MessageBox.Show("A field does not hold a valid number; the parameter was not fully applied.",
+            MessageBox.Show("A field does not hold a valid number; the parameter was not applied.",
                 "Bench parameter", MessageBoxButton.OK, MessageBoxImage.Warning);
         else
             MessageBox.Show($"{parameter.Name} applied. Save settings to keep it.",

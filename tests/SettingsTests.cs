@@ -84,6 +84,9 @@ public class SettingsTests
             editor.P3 = "x";
 
             Assert.False(editor.ApplyToParameter(qOver));
+            // A typed decimal comma is refused, not read as a thousands separator.
+            editor.P3 = "1,5";
+            Assert.False(editor.ApplyToParameter(qOver));
             var saved = new ConfigurationService(_log).Bench.ParametersByName[BenchParameterNames.QOver];
             Assert.Equal((0x1Au, (ushort)4, 0.6, 1E-06), (saved.MessageId, saved.ByteH, saved.P2, saved.P3));
         }

@@ -56,6 +56,30 @@ public class TestRunTests : IDisposable
         Assert.True(section.Phases[2].ShowOperationValues);
         Assert.Equal(["RPM", "me", "FBKW", "mepi"], section.Phases[0].OperationValues.Select(v => v.Name));
         Assert.Equal(13, _pump.Tests[1].EstimatedTotalSeconds());
+
+        // A definition with one phase on and the others off loads as it is.
+        _pump.Tests[0].Phases[0].Enabled = true;
+        _panel.LoadAllTests(_pump);
+        Assert.Equal([true, false, false], _pump.Tests[0].Phases.Select(p => p.Enabled));
+        Assert.False(_panel.Tests[0].AllPhasesChecked);
+    }
+
+    [Fact]
+    public void TestPanel_FollowsAPhaseNameRepeatedInALaterTest_OneCardAtATime()
+    {
+        _pump.Tests[1].Phases[0].Name = "Idle delivery";
+        _panel.LoadAllTests(_pump);
+        var (first, later) = (_panel.Tests[0].Phases[0], _panel.Tests[1].Phases[0]);
+
+        // As BenchService raises them for the first test's phase.
+        _panel.SetActivePhase("Idle delivery");
+        _panel.UpdateLiveIndicator("QOver", 31);
+        _panel.SetPhaseResult("Idle delivery", true);
+
+        Assert.Equal((true, 31.0), (first.IsPassed, first.ResultIndicators[1].CurrentValue));
+        Assert.False(later.IsPassed || later.ResultIndicators[0].HasValue);
+        _panel.SetActivePhase("Idle delivery");
+        Assert.True(later.IsActive && _panel.Tests[1].IsActiveTest);
     }
 
     [Fact]

@@ -58,16 +58,8 @@ public sealed partial class BenchConfigViewModel : ObservableObject
         // invariant culture.
         if (!ushort.TryParse(ByteH, out ushort byteH)) return false;
         if (!ushort.TryParse(ByteL, out ushort byteL)) return false;
-        if (!double.TryParse(Alpha, NumberStyles.Any, CultureInfo.InvariantCulture, out double alpha)) return false;
+        if (!double.TryParse(Alpha, NumberStyles.Float, CultureInfo.InvariantCulture, out double alpha)) return false;
 
-        // These fields are written before P1 to P6 are checked. A later false return leaves them
-        // already updated.
-        parameter.ID = id;
-        parameter.ByteH = byteH;
-        parameter.ByteL = byteL;
-        parameter.Alpha = alpha;
-
-        parameter.DisableCalibration = !FormulaEnabled;
         // With the formula off, P1 to P6 are not parsed, and the parameter keeps its previous
         // values.
         if (FormulaEnabled)
@@ -82,9 +74,22 @@ public sealed partial class BenchConfigViewModel : ObservableObject
             parameter.P4 = p4; parameter.P5 = p5; parameter.P6 = p6;
         }
 
+        // These fields are written only once every number has parsed, so a false return leaves
+        // the parameter unchanged.
+        parameter.ID = id;
+        parameter.ByteH = byteH;
+        parameter.ByteL = byteL;
+        parameter.Alpha = alpha;
+
+        parameter.DisableCalibration = !FormulaEnabled;
+
         return true;
     }
 
+    /// <summary>
+    /// Float takes no thousands separator, so a typed decimal comma such as "1,5" is refused rather
+    /// than read as 15.
+    /// </summary>
     private static bool TryParseInvariant(string? text, out double result)
-        => double.TryParse(text, NumberStyles.Any, CultureInfo.InvariantCulture, out result);
+        => double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out result);
 }

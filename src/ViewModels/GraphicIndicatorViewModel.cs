@@ -41,16 +41,16 @@ public sealed partial class GraphicIndicatorViewModel : ObservableObject
     {
         OnPropertyChanged(nameof(MinBound));
         OnPropertyChanged(nameof(MaxBound));
-        // Bar position depends on the bounds, so it is refreshed when they change, but only once a
-        // reading exists.
-        if (HasValue) RecalculateProgress(CurrentValue);
+        // Bar position and the tolerance flag depend on the bounds, so they are refreshed when they
+        // change, but only once a reading exists.
+        if (HasValue) OnCurrentValueChanged(CurrentValue);
     }
 
     partial void OnToleranceChanged(double value)
     {
         OnPropertyChanged(nameof(MinBound));
         OnPropertyChanged(nameof(MaxBound));
-        if (HasValue) RecalculateProgress(CurrentValue);
+        if (HasValue) OnCurrentValueChanged(CurrentValue);
     }
 
     partial void OnCurrentValueChanged(double value)

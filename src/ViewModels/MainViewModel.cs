@@ -248,7 +248,13 @@ namespace ZALVOLIX.ViewModels
             if (CurrentPump.UnlockType != 0)
             {
                 VerboseStatus = "Immobilizer unlock in progress...";
-                await _unlock.UnlockAsync(CurrentPump, _testCts.Token);
+                try { await _unlock.UnlockAsync(CurrentPump, _testCts.Token); }
+                catch (Exception ex)
+                {
+                    // An unlock that throws ends the run as a stop during unlock does.
+                    _log.Error(LogId, $"Unlock: {ex.Message}");
+                    _testCts.Cancel();
+                }
                 // If the operator stopped the test during unlock, the bench sequence is skipped and
                 // no TestFinished will come, so the run ends here.
                 if (_testCts.Token.IsCancellationRequested)

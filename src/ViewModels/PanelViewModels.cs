@@ -147,19 +147,19 @@ public sealed partial class TestPanelViewModel : ObservableObject
 
         // Alle alten Aktivierungen löschen
         _activePhaseCard = null;
-        // Completed phases are skipped, so a phase name repeated in later tests activates only the
-        // instances still pending.
+        // Completed and disabled phases are skipped, so a phase name repeated in later tests
+        // activates the first instance still pending, the one the run has reached.
         foreach (var s in Tests)
         {
             bool isActiveTest = false;
             foreach (var p in s.Phases)
             {
-                // Nicht-abgeschlossene Phasen mit passendem Namen aktivieren
-                if (p.Name == phaseName && !p.IsPassed && !p.IsFailed)
+                // Die erste nicht-abgeschlossene Phase mit passendem Namen aktivieren
+                if (_activePhaseCard == null && p.Name == phaseName && p.IsEnabled && !p.IsPassed && !p.IsFailed)
                 {
                     p.IsActive = true;
-                    // With several pending matches the last one seen becomes the target of live
-                    // updates.
+                    // Later pending matches stay inactive, so live updates and the result go to
+                    // this card alone.
                     _activePhaseCard = p;
                     isActiveTest = true;
                 }

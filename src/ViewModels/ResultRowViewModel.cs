@@ -9,11 +9,12 @@ public sealed partial class ResultRowViewModel : ObservableObject
     [ObservableProperty] private double _target;
     [ObservableProperty] private double _tolerance;
     [ObservableProperty] private double _average;
-    [ObservableProperty] private bool _passed;
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(ResultLabel))]
+    private bool _passed;
 
     /// <summary>
-    /// Computed from Passed, but only Passed raises change notification, so bindings aren't told
-    /// when this label changes.
+    /// Computed from Passed, whose change notification also announces this label.
     /// </summary>
     public string ResultLabel => Passed ? "PASS" : "FAIL";
 }

@@ -138,10 +138,11 @@ public sealed partial class TestSectionViewModel : ObservableObject
             section.Phases.Add(card);
         }
 
-        // Header checkbox reflects whether every phase is enabled.
+        // Header checkbox reflects whether every phase is enabled. It is set with the cascade
+        // suppressed, as a child change sets it, so the phases keep their own IsEnabled values.
+        section._suppressCascade = true;
         section.AllPhasesChecked = section.Phases.All(p => p.IsEnabled);
-        // If recomputing changes the header, the cascade only reassigns each phase its current
-        // IsEnabled value.
+        section._suppressCascade = false;
         return section;
     }
 }
