@@ -4,9 +4,8 @@ using ZALVOLIX.Services;
 namespace ZALVOLIX.Services.Impl
 {
     /// <summary>
-    /// Port of ControlMotorBanco.cs.
-    ///   • RunTests runs as a background Task.
-    ///   • TipoTest is now on TestDefinition.Name (string).
+    /// Drives the bench: parameter access, relays, the periodic pump senders and the test run,
+    /// which runs as a background Task.
     /// </summary>
     public sealed class BenchService : IBenchService
     {
@@ -39,7 +38,7 @@ namespace ZALVOLIX.Services.Impl
         /// </summary>
         private volatile bool _autoDfiEnabled;
 
-        // Continuous CAN send task (mirrors the old static ControlMotorBancoCAN loop).
+        // Continuous CAN send task.
         private Task? _pumpSendTask;
         /// <summary>
         /// Replaced on every start and disposed and nulled on stop; the task itself is never
@@ -335,7 +334,7 @@ namespace ZALVOLIX.Services.Impl
 
         /// <summary>
         /// Starts a background task that periodically sends the MemoryRequest message.
-        /// Keeps the pump's memory bus alive during test runs (ControlMotorBanco.cs:308-316).
+        /// Keeps the pump's memory bus alive during test runs.
         /// </summary>
         public void StartMemoryRequestSender()
         {
@@ -466,7 +465,7 @@ namespace ZALVOLIX.Services.Impl
             {
                 TestStarted?.Invoke();
 
-                // Stabilisation delay (ControlMotorBanco.cs:28-30, 2000 ms)
+                // Stabilisation delay
                 await Task.Delay(2000, _cts.Token);
 
                 bool overallSuccess = true;
@@ -530,7 +529,7 @@ namespace ZALVOLIX.Services.Impl
                 // are enabled.
                 if (!phase.Enabled || ct.IsCancellationRequested) break;
 
-                // Fire phase-transition event (ControlMotorBanco.cs:82)
+                // Fire phase-transition event
                 PhaseChanged?.Invoke(phase.Name);
 
                 // Results are cleared before any gate, so a phase that fails early does not keep
@@ -539,7 +538,7 @@ namespace ZALVOLIX.Services.Impl
                 phase.ClearResults();
                 phase.ErrorBits.Clear();
 
-                // PSGSync gate (ControlMotorBanco.cs:124)
+                // PSGSync gate
                 if (!phase.Name.Contains("Lock Angle") && test.Name == "SVME" &&
                     ReadBenchParameter("PSGEncoderWorking") == 0)
                 {
@@ -549,7 +548,7 @@ namespace ZALVOLIX.Services.Impl
                     return false;
                 }
 
-                // Rev-up wait (ControlMotorBanco.cs:219-234)
+                // Rev-up wait
                 var rpmSetpoint = phase.GetRpmSetpoint();
                 if (rpmSetpoint != null)
                 {
@@ -565,7 +564,7 @@ namespace ZALVOLIX.Services.Impl
 
                 ct.ThrowIfCancellationRequested();
 
-                // Send pump parameters (ControlMotorBanco.cs:176-199)
+                // Send pump parameters
                 var sw = System.Diagnostics.Stopwatch.StartNew();
                 VerboseMessage?.Invoke($"{phase.Name} — Sending pump parameters...");
 
@@ -586,12 +585,12 @@ namespace ZALVOLIX.Services.Impl
                     }
                     else
                     {
-                        // Single-send parameters — direct current value set (ControlMotorBanco.cs:238-286)
+                        // Single-send parameters — direct current value set
                         SetParameter(send.Name, send.Value);
                     }
                 }
 
-                // Send the frame of the first bench parameter among the sends (ControlMotorBanco.cs:286)
+                // Send the frame of the first bench parameter among the sends
                 foreach (var send in phase.Sends)
                 {
                     // These were already handled by SetRpm or the pump sender.
@@ -619,7 +618,7 @@ namespace ZALVOLIX.Services.Impl
                     }
                 }
 
-                // QDelivery/QOver ToleranceUpdated (ControlMotorBanco.cs:223-227)
+                // QDelivery/QOver ToleranceUpdated
                 foreach (var recv in phase.Receives)
                 {
                     if (recv.Name is "QDelivery" or "QOver")
@@ -628,7 +627,7 @@ namespace ZALVOLIX.Services.Impl
 
                 sw.Stop();
 
-                // Conditioning (ControlMotorBanco.cs:286-343)
+                // Conditioning
                 long conditioningRemainMs = test.ConditioningTimeSec * 1000 - sw.ElapsedMilliseconds;
                 _log.Debug(LogId, $"{phase.Name}: conditioning remaining={conditioningRemainMs}ms");
                 for (int i = 0; i * 1000 < conditioningRemainMs; i++)
@@ -646,7 +645,7 @@ namespace ZALVOLIX.Services.Impl
                 // Special phase handling
                 if (phase.Name.Contains("Lock Angle"))
                 {
-                    // ControlMotorBanco.cs:367-377 — wait for operator to capture Lock Angle
+                    // Wait for the operator to capture the Lock Angle
                     VerboseMessage?.Invoke($"{phase.Name} — Acquiring Lock Angle...");
                     LockAngleFaseReady?.Invoke();
                     await Task.Delay(200, ct);
@@ -658,7 +657,7 @@ namespace ZALVOLIX.Services.Impl
                 // Matching is by substring, so any phase name containing "Fase" takes this path.
                 if (phase.Name.Contains("Fase") || phase.Name.Contains("PSG(0)"))
                 {
-                    // ControlMotorBanco.cs:379-383, 605-642 — PSG mode phases
+                    // PSG mode phases
                     VerboseMessage?.Invoke($"{phase.Name} — PSG Mode...");
                     PsgModeFaseReady?.Invoke();
                     await Task.Delay(4000, ct);
@@ -689,14 +688,13 @@ namespace ZALVOLIX.Services.Impl
 
                 // The bench stops after every measured phase, so each phase starts again from
                 // rest.
-                SetRpm(0); // ControlMotorBanco.cs:385-438 — cool down between phases
+                SetRpm(0); // cool down between phases
             }
 
             return success;
         }
 
         /// <summary>
-        /// Port of ControlMotorBanco.Medir_* methods.
         /// Collects measurements at MeasurementsPerSecond rate for MeasurementTimeSec,
         /// then evaluates against tolerance with T.INT.+PFP extensions.
         /// </summary>
@@ -732,7 +730,7 @@ namespace ZALVOLIX.Services.Impl
                 await Task.Delay(sleepMs, ct);
             }
 
-            // Evaluate (ControlMotorBanco.cs evaluation section)
+            // Evaluate
             bool phaseSuccess = true;
             foreach (var recv in phase.Receives)
             {
@@ -749,7 +747,6 @@ namespace ZALVOLIX.Services.Impl
         }
 
         /// <summary>
-        /// Port of ControlMotorBanco.cs:683-765.
         ///   1. Measure the phase once.
         ///   2. If the first receive's average is within tolerance of its target,
         ///      report its pass state.

@@ -4,7 +4,7 @@ using ZALVOLIX.Services;
 namespace ZALVOLIX.Services.Impl;
 
 /// <summary>
-/// Port of CAlibracion.cs DFI E2PROM read/write commands.
+/// The DFI EEPROM read and write commands over K-Line.
 /// </summary>
 public sealed class CalibrationService : ICalibrationService
 {
