@@ -50,7 +50,7 @@ public class AppSettings
     /// <summary>Gets or sets the direction relay activation value.</summary>
     public bool RightRelayValue { get; set; } = true;
     /// <summary>Gets or sets the last rotation direction.</summary>
-    public short LastRotationDirection { get; set; } = 1;
+    public short LastRotationDirection { get; set; } = RotationDirection.Right;
     /// <summary>Gets or sets the default check-before-conditioning value.</summary>
     public bool DefaultIgnoreTin { get; set; } = true;
     /// <summary>Gets or sets how long report logs remain available in the UI.</summary>

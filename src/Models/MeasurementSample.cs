@@ -18,7 +18,7 @@ public class MeasurementSample
     //  File round-trip
     // -----------------------------------------------------------------------
     internal XElement ToXml() => new(
-        "Measure",
+        TestDefinition.XmlMeasure,
         new XAttribute("value", Value),
         new XAttribute("time", Timestamp));
 

@@ -57,7 +57,7 @@ public class PhaseDefinition
     /// <summary>
     /// Gets the RPM send parameter when the phase configures one.
     /// </summary>
-    public TestParameter? GetRpmSetpoint() => this.Sends.FirstOrDefault(tp => tp.Name == "RPM");
+    public TestParameter? GetRpmSetpoint() => this.Sends.FirstOrDefault(tp => tp.Name == BenchParameterNames.Rpm);
 
     /// <summary>
     /// Records a reported status bit once.

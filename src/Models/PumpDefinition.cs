@@ -67,7 +67,7 @@ public class PumpDefinition
     /// <summary>
     /// Gets or sets the movement direction text, usually left or right.
     /// </summary>
-    public string Rotation { get; set; } = "right";
+    public string Rotation { get; set; } = RotationDirection.RightName;
 
     /// <summary>
     /// Gets or sets the K-line lock angle in degrees.
@@ -145,11 +145,11 @@ public class PumpDefinition
         // there is no "F" test, the WL phases are dropped.
         foreach (var test in Tests)
         {
-            if (test.Name != "F") continue;
+            if (test.Name != TestType.F) continue;
             // The phase objects are shared with wlTest, not copied, so later changes to either
             // list's phases affect both.
             test.Phases.AddRange(wlTest.Phases);
-            test.Name = "WL";
+            test.Name = TestType.Wl;
             break;
         }
     }

@@ -84,7 +84,7 @@ public class TestParameter
             double.Parse(element.Attribute("tolerance")!.Value, CultureInfo.InvariantCulture));
 
         // Only the first Result child is loaded.
-        var resultElement = element.Element("Result");
+        var resultElement = element.Element(TestDefinition.XmlResult);
         if (resultElement != null)
         {
             parameter.Result = TestResult.FromXml(resultElement);

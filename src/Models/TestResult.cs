@@ -89,7 +89,7 @@ public class TestResult
     internal XElement ToXml()
     {
         var resultElement = new XElement(
-            "Result",
+            TestDefinition.XmlResult,
             new XAttribute("average", Average),
             new XAttribute("result", Passed),
             new XAttribute("testtype", TestType));

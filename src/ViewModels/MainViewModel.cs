@@ -186,12 +186,12 @@ namespace ZALVOLIX.ViewModels
             // Status words start at zero so the displays show the bit labels of the new pump
             // before any CAN value arrives; a pump without a "Status" or "Empf3" parameter keeps
             // its display empty.
-            if (pump.ParametersByName.TryGetValue("Status", out var statusParam))
+            if (pump.ParametersByName.TryGetValue(PumpParameterNames.Status, out var statusParam))
             {
                 var statusDef = _config.LoadPumpStatus(statusParam.Type);
                 if (statusDef != null) StatusDisplay1.UpdateStatusWord(statusDef, 0);
             }
-            if (pump.ParametersByName.TryGetValue("Empf3", out var empf3Param))
+            if (pump.ParametersByName.TryGetValue(PumpParameterNames.Empf3, out var empf3Param))
             {
                 var empf3Def = _config.LoadPumpStatus(empf3Param.Type);
                 if (empf3Def != null) StatusDisplay2.UpdateStatusWord(empf3Def, 0);
@@ -284,13 +284,13 @@ namespace ZALVOLIX.ViewModels
 
         // ── Relay toggles ────────────────────────────────────────
         [RelayCommand]
-        private void ToggleElectronic() => ToggleRelay("Electronic");
+        private void ToggleElectronic() => ToggleRelay(RelayNames.Electronic);
         [RelayCommand]
-        private void ToggleOilPump() => ToggleRelay("OilPump");
+        private void ToggleOilPump() => ToggleRelay(RelayNames.OilPump);
         [RelayCommand]
-        private void ToggleDepositCooler() => ToggleRelay("DepositCooler");
+        private void ToggleDepositCooler() => ToggleRelay(RelayNames.DepositCooler);
         [RelayCommand]
-        private void ToggleDepositHeater() => ToggleRelay("DepositHeater");
+        private void ToggleDepositHeater() => ToggleRelay(RelayNames.DepositHeater);
 
         /// <summary>
         /// A relay name absent from the bench configuration is silently ignored; otherwise its
@@ -376,30 +376,30 @@ namespace ZALVOLIX.ViewModels
         private void OnRefreshTick(object? sender, EventArgs e)
         {
             // Bench parameters (always polled from CAN)
-            BenchRpm = _bench.ReadBenchParameter("BenchRPM");
-            TempIn = _bench.ReadBenchParameter("T-in");
-            TempOut = _bench.ReadBenchParameter("T-out");
-            Temp4 = _bench.ReadBenchParameter("T4");
-            QDelivery = _bench.ReadBenchParameter("QDelivery");
-            QOver = _bench.ReadBenchParameter("QOver");
+            BenchRpm = _bench.ReadBenchParameter(BenchParameterNames.BenchRpm);
+            TempIn = _bench.ReadBenchParameter(BenchParameterNames.TempIn);
+            TempOut = _bench.ReadBenchParameter(BenchParameterNames.TempOut);
+            Temp4 = _bench.ReadBenchParameter(BenchParameterNames.Temp4);
+            QDelivery = _bench.ReadBenchParameter(BenchParameterNames.QDelivery);
+            QOver = _bench.ReadBenchParameter(BenchParameterNames.QOver);
             // The active phase's indicators show the measured values; with no active phase they are
             // dropped.
-            TestPanel.UpdateLiveIndicator("QDelivery", QDelivery);
-            TestPanel.UpdateLiveIndicator("QOver", QOver);
-            Pressure = _bench.ReadBenchParameter("Pressure");
-            PsgEncoderValue = _bench.ReadBenchParameter("PSGEncoderValue");
+            TestPanel.UpdateLiveIndicator(BenchParameterNames.QDelivery, QDelivery);
+            TestPanel.UpdateLiveIndicator(BenchParameterNames.QOver, QOver);
+            Pressure = _bench.ReadBenchParameter(BenchParameterNames.Pressure);
+            PsgEncoderValue = _bench.ReadBenchParameter(BenchParameterNames.PsgEncoderValue);
 
             // Pump parameters (only if a pump is loaded)
             if (CurrentPump != null)
             {
-                PumpRpm = _bench.ReadPumpParameter("RPM");
-                PumpTemp = _bench.ReadPumpParameter("Temp");
-                PumpMe = _bench.ReadPumpParameter("me");
-                PumpFbkw = _bench.ReadPumpParameter("FBKW");
-                PumpTein = _bench.ReadPumpParameter("Tein");
+                PumpRpm = _bench.ReadPumpParameter(PumpParameterNames.Rpm);
+                PumpTemp = _bench.ReadPumpParameter(PumpParameterNames.Temp);
+                PumpMe = _bench.ReadPumpParameter(PumpParameterNames.Me);
+                PumpFbkw = _bench.ReadPumpParameter(PumpParameterNames.Fbkw);
+                PumpTein = _bench.ReadPumpParameter(PumpParameterNames.Tein);
 
                 // Update status displays if flagged
-                if (CurrentPump.ParametersByName.TryGetValue("Status", out var statusParam)
+                if (CurrentPump.ParametersByName.TryGetValue(PumpParameterNames.Status, out var statusParam)
                     && statusParam.NeedsUpdate)
                 {
                     var statusDef = _config.LoadPumpStatus(statusParam.Type);
@@ -408,7 +408,7 @@ namespace ZALVOLIX.ViewModels
                     statusParam.NeedsUpdate = false;
                 }
 
-                if (CurrentPump.ParametersByName.TryGetValue("Empf3", out var empf3Param)
+                if (CurrentPump.ParametersByName.TryGetValue(PumpParameterNames.Empf3, out var empf3Param)
                     && empf3Param.NeedsUpdate)
                 {
                     var empf3Def = _config.LoadPumpStatus(empf3Param.Type);
@@ -461,13 +461,13 @@ namespace ZALVOLIX.ViewModels
         private void OnKwpDisconnectPump() =>
             Application.Current.Dispatcher.Invoke(() =>
             {
-                _bench.SetRelay("Electronic", false);
+                _bench.SetRelay(RelayNames.Electronic, Relay.Off);
             });
 
         private void OnKwpReconnectPump() =>
             Application.Current.Dispatcher.Invoke(() =>
             {
-                _bench.SetRelay("Electronic", true);
+                _bench.SetRelay(RelayNames.Electronic, Relay.On);
             });
 
         private static void ShowPsgSyncError() =>

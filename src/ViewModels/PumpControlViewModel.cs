@@ -1,4 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
+using ZALVOLIX.Models;
 using ZALVOLIX.Services;
 
 namespace ZALVOLIX.ViewModels;
@@ -40,17 +41,17 @@ public sealed partial class PumpControlViewModel : ObservableObject
 
     partial void OnFbkwValueChanged(double value)
     {
-        if (!_suppressSend) _bench.SetPumpControlValue("FBKW", value);
+        if (!_suppressSend) _bench.SetPumpControlValue(PumpParameterNames.Fbkw, value);
     }
 
     partial void OnMeValueChanged(double value)
     {
-        if (!_suppressSend) _bench.SetPumpControlValue("me", value);
+        if (!_suppressSend) _bench.SetPumpControlValue(PumpParameterNames.Me, value);
     }
 
     partial void OnPreInValueChanged(double value)
     {
-        if (!_suppressSend) _bench.SetPumpControlValue("mepi", value);
+        if (!_suppressSend) _bench.SetPumpControlValue(PumpParameterNames.PreIn, value);
     }
 
     /// <summary>
@@ -66,7 +67,7 @@ public sealed partial class PumpControlViewModel : ObservableObject
         {
             switch (paramName)
             {
-                case "me":
+                case PumpParameterNames.Me:
                     // A value above the max cannot also be below the min, so only one bound
                     // widens. For example, 130 with range 0–100 gives 0–130.
                     if (value > MeMax) { MeMax = value; }
@@ -75,12 +76,12 @@ public sealed partial class PumpControlViewModel : ObservableObject
                     // range the slider shows.
                     MeValue = value;
                     break;
-                case "FBKW":
+                case PumpParameterNames.Fbkw:
                     if (value > FbkwMax) { FbkwMax = value; }
                     else if (value < FbkwMin) { FbkwMin = value; }
                     FbkwValue = value;
                     break;
-                case "mepi":
+                case PumpParameterNames.PreIn:
                     if (value > PreInMax) { PreInMax = value; }
                     else if (value < PreInMin) { PreInMin = value; }
                     PreInValue = value;

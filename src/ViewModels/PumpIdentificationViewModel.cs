@@ -121,18 +121,18 @@ public sealed partial class PumpIdentificationViewModel : ObservableObject
 
             // Missing keys leave the variable null; each is defaulted below, so a partial read
             // still clears stale values from a previous read.
-            info.TryGetValue("dfi", out string? dfi);
-            info.TryGetValue("ErrorCodes", out string? errors);
-            info.TryGetValue("pumpID", out string? pumpId);
-            info.TryGetValue("SerialNumber", out string? serial);
-            info.TryGetValue("ModelReference", out string? modelRef);
-            info.TryGetValue("ModelIndex", out string? modelIndex);
-            info.TryGetValue("SWV1", out string? sw1);
-            info.TryGetValue("SWV2", out string? sw2);
-            info.TryGetValue("DataRecord", out string? dataRecord);
-            info.TryGetValue("PumpControl", out string? pumpControl);
-            info.TryGetValue("CON ERROR", out string? connectErr);
-            info.TryGetValue("result", out string? result);
+            info.TryGetValue(KlineKeys.Dfi, out string? dfi);
+            info.TryGetValue(KlineKeys.Errors, out string? errors);
+            info.TryGetValue(KlineKeys.PumpId, out string? pumpId);
+            info.TryGetValue(KlineKeys.SerialNumber, out string? serial);
+            info.TryGetValue(KlineKeys.ModelReference, out string? modelRef);
+            info.TryGetValue(KlineKeys.ModelIndex, out string? modelIndex);
+            info.TryGetValue(KlineKeys.SwVersion1, out string? sw1);
+            info.TryGetValue(KlineKeys.SwVersion2, out string? sw2);
+            info.TryGetValue(KlineKeys.DataRecord, out string? dataRecord);
+            info.TryGetValue(KlineKeys.PumpControl, out string? pumpControl);
+            info.TryGetValue(KlineKeys.ConnectError, out string? connectErr);
+            info.TryGetValue(KlineKeys.Result, out string? result);
 
             // Update ViewModel properties live
             System.Windows.Application.Current.Dispatcher.Invoke(() =>

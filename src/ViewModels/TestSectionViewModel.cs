@@ -63,12 +63,12 @@ public sealed partial class TestSectionViewModel : ObservableObject
     // Maps header codes to human-readable descriptions.
     private static string MapDescription(string testName) => testName switch
     {
-        "WL"   => "Warm-up",
-        "DFI"  => "Adjustment",
-        "F"    => "Flow",
-        "SVME" => "Servo valve",
-        "UP"   => "Upstroke",
-        "PFP"  => "Pre-injection",
+        TestType.Wl   => "Warm-up",
+        TestType.Dfi  => "Adjustment",
+        TestType.F    => "Flow",
+        TestType.Svme => "Servo valve",
+        TestType.Up   => "Upstroke",
+        TestType.Pfp  => "Pre-injection",
         _      => testName,
     };
 

@@ -497,11 +497,11 @@ public sealed class PcanAdapter : ICanService, IDisposable
 
             // Names are matched as exact, case-sensitive strings. Temperatures skip the infinity
             // guard, and only type 2 goes through the transform.
-            if (param.Name == "BenchTemp" || param.Name == "Temp")
+            if (param.Name == BenchParameterNames.Temp || param.Name == PumpParameterNames.Temp)
             {
                 param.Value = DecodeTempValue(data, param);
             }
-            else if (param.Name == "RPM")
+            else if (param.Name == PumpParameterNames.Rpm)
             {
                 param.Value = DecodeRpmValue(data, param);
                 // The raw decode is stored first and then replaced by the transform result, the
@@ -526,7 +526,7 @@ public sealed class PcanAdapter : ICanService, IDisposable
             }
 
             // A BenchRPM reading of 1 keeps the previous value.
-            if (param.Name == "BenchRPM" && param.Value == 1)
+            if (param.Name == BenchParameterNames.BenchRpm && param.Value == 1)
             {
                 // Skips smoothing and NeedsUpdate for BenchRPM only; the later parameters in this
                 // list are still decoded from this frame.
@@ -536,7 +536,7 @@ public sealed class PcanAdapter : ICanService, IDisposable
 
             // Suppress single-frame QDelivery spikes of more than 100x the
             // previous value.
-            if (param.Name == "QDelivery"
+            if (param.Name == BenchParameterNames.QDelivery
                 && oldValue > 0.1
                 && param.Value > oldValue * 100)
             {

@@ -179,10 +179,10 @@ namespace ZALVOLIX.Services.Impl
                 (int)capped, _config.Settings.Relations);
 
             // The RPM parameter holds the drive voltage, not the speed.
-            SetParameter("RPM", milliVolts);
+            SetParameter(BenchParameterNames.Rpm, milliVolts);
             // If RPM is not configured, SetParameter wrote nothing and frame 0x0A is sent with
             // whatever it already holds.
-            SendParameters(_config.Bench.ParametersByName.TryGetValue("RPM", out var rpmParam)
+            SendParameters(_config.Bench.ParametersByName.TryGetValue(BenchParameterNames.Rpm, out var rpmParam)
                 ? rpmParam.MessageId : 0x0A);
 
             _log.Debug(LogId, $"SetRpm({capped}) → voltage={milliVolts:F3}V");
@@ -234,14 +234,14 @@ namespace ZALVOLIX.Services.Impl
 
             switch (parameterName)
             {
-                case "me":   _targetMe = targetValue;    break;
+                case PumpParameterNames.Me:   _targetMe = targetValue;    break;
                 // FBKW is set at once instead of ramped, because PumpSendTick only resends its
                 // frame and never moves its value.
-                case "FBKW": _targetFbkw = targetValue;
-                    if (_activePump.ParametersByName.TryGetValue("FBKW", out var fbkw))
+                case PumpParameterNames.Fbkw: _targetFbkw = targetValue;
+                    if (_activePump.ParametersByName.TryGetValue(PumpParameterNames.Fbkw, out var fbkw))
                         fbkw.Value = targetValue;
                     break;
-                case "mepi": _targetPreIn = targetValue; break;
+                case PumpParameterNames.PreIn: _targetPreIn = targetValue; break;
             }
 
             // Calling this again while the sender runs returns early, so each send only updates
@@ -295,7 +295,7 @@ namespace ZALVOLIX.Services.Impl
 
             // Ramp each parameter's current value toward its target and send,
             // deduplicating when multiple parameters share the same CAN message ID.
-            if (_activePump.ParametersByName.TryGetValue("me", out var me))
+            if (_activePump.ParametersByName.TryGetValue(PumpParameterNames.Me, out var me))
             {
                 // me closes a fraction of 0.2 × Alpha of the gap on each tick. With Alpha 0.5,
                 // value 0 and target 10, the values are 1.0, 1.9, 2.71 and so on, approaching the
@@ -305,7 +305,7 @@ namespace ZALVOLIX.Services.Impl
                 _can.SendMessageById(me.MessageId);
             }
 
-            if (_activePump.ParametersByName.TryGetValue("FBKW", out var fbkw))
+            if (_activePump.ParametersByName.TryGetValue(PumpParameterNames.Fbkw, out var fbkw))
             {
                 // When FBKW shares me's frame, the me send has already carried it.
                 if (me == null || fbkw.MessageId != me.MessageId)
@@ -313,7 +313,7 @@ namespace ZALVOLIX.Services.Impl
             }
 
             if (_activePump.HasPreInjection &&
-                _activePump.ParametersByName.TryGetValue("mepi", out var mepi))
+                _activePump.ParametersByName.TryGetValue(PumpParameterNames.PreIn, out var mepi))
             {
                 // mepi ramps at the full Alpha with no 0.2 factor, so with the same Alpha it moves
                 // five times faster than me.
@@ -341,7 +341,7 @@ namespace ZALVOLIX.Services.Impl
             if (_memoryRequestActive) return;
             // Does nothing if the pump defines no MemoryRequest, so the caller need not check
             // first.
-            if (_activePump == null || !_activePump.ParametersByName.ContainsKey("MemoryRequest")) return;
+            if (_activePump == null || !_activePump.ParametersByName.ContainsKey(PumpParameterNames.MemoryRequest)) return;
 
             _memoryRequestActive = true;
             _memoryRequestCts = new CancellationTokenSource();
@@ -359,7 +359,7 @@ namespace ZALVOLIX.Services.Impl
                     {
                         // Looked up on every tick, so a pump switched during a run is used from
                         // the next tick on.
-                        if (_activePump?.ParametersByName.TryGetValue("MemoryRequest", out memReqParam) == true)
+                        if (_activePump?.ParametersByName.TryGetValue(PumpParameterNames.MemoryRequest, out memReqParam) == true)
                         {
                             _can.SendMessageById(memReqParam.MessageId);
                         }
@@ -421,13 +421,13 @@ namespace ZALVOLIX.Services.Impl
         {
             // Without an ElectronicMsg definition each tick sends nothing, but the timer keeps
             // running.
-            if (!_config.Bench.ParametersByName.TryGetValue("ElectronicMsg", out var em))
+            if (!_config.Bench.ParametersByName.TryGetValue(BenchParameterNames.ElectronicMsg, out var em))
                 return;
 
             // Payload: byte[0]=1, EncoderResolution at its configured high/low bytes.
             var data = new byte[8];
             data[0] = 1;
-            if (_config.Bench.ParametersByName.TryGetValue("EncoderResolution", out var enc))
+            if (_config.Bench.ParametersByName.TryGetValue(BenchParameterNames.EncoderResolution, out var enc))
             {
                 int res = _config.Settings.EncoderResolution;
                 // ByteH and ByteL must each be 0–7. Only the low 16 bits of the resolution are
@@ -539,8 +539,8 @@ namespace ZALVOLIX.Services.Impl
                 phase.ErrorBits.Clear();
 
                 // PSGSync gate
-                if (!phase.Name.Contains("Lock Angle") && test.Name == "SVME" &&
-                    ReadBenchParameter("PSGEncoderWorking") == 0)
+                if (!phase.Name.Contains("Lock Angle") && test.Name == TestType.Svme &&
+                    ReadBenchParameter(BenchParameterNames.PsgEncoderWorking) == 0)
                 {
                     VerboseMessage?.Invoke($"{phase.Name} — PSG Sync Pulse Error");
                     PsgSyncError?.Invoke();
@@ -557,7 +557,7 @@ namespace ZALVOLIX.Services.Impl
 
                     // Returns without throwing when cancelled, so the ThrowIfCancellationRequested
                     // below is what stops the phase.
-                    await WaitForParameter("BenchRPM", rpmSetpoint.Value, rpmSetpoint.Tolerance, ct);
+                    await WaitForParameter(BenchParameterNames.BenchRpm, rpmSetpoint.Value, rpmSetpoint.Tolerance, ct);
                     // Settling time after the target speed is reached.
                     await Task.Delay(2000, ct);
                 }
@@ -572,11 +572,11 @@ namespace ZALVOLIX.Services.Impl
                 {
                     ct.ThrowIfCancellationRequested();
 
-                    if (send.Name == "RPM")
+                    if (send.Name == BenchParameterNames.Rpm)
                     {
                         // Handled above by SetRpm
                     }
-                    else if (send.Name == "me" || send.Name == "FBKW" || send.Name == "mepi")
+                    else if (send.Name == PumpParameterNames.Me || send.Name == PumpParameterNames.Fbkw || send.Name == PumpParameterNames.PreIn)
                     {
                         // Ramp-tracked parameters: go through SetPumpControlValue so the
                         // background sender drives current → target.
@@ -594,7 +594,7 @@ namespace ZALVOLIX.Services.Impl
                 foreach (var send in phase.Sends)
                 {
                     // These were already handled by SetRpm or the pump sender.
-                    if (send.Name is "RPM" or "me" or "FBKW" or "mepi") continue;
+                    if (send.Name is BenchParameterNames.Rpm or PumpParameterNames.Me or PumpParameterNames.Fbkw or PumpParameterNames.PreIn) continue;
                     if (_config.Bench.ParametersByName.TryGetValue(send.Name, out var param))
                     {
                         // Only the first bench frame is sent. Single-send parameters on other
@@ -621,7 +621,7 @@ namespace ZALVOLIX.Services.Impl
                 // QDelivery/QOver ToleranceUpdated
                 foreach (var recv in phase.Receives)
                 {
-                    if (recv.Name is "QDelivery" or "QOver")
+                    if (recv.Name is BenchParameterNames.QDelivery or BenchParameterNames.QOver)
                         ToleranceUpdated?.Invoke(recv.Name, recv.Value, recv.Tolerance);
                 }
 
@@ -665,7 +665,7 @@ namespace ZALVOLIX.Services.Impl
                 }
 
                 // Measurement + evaluation
-                if (test.Name == "DFI" && _autoDfiEnabled)
+                if (test.Name == TestType.Dfi && _autoDfiEnabled)
                 {
                     phase.Success = await RunDfiAutoAdjustAsync(test, phase, ct);
                 }
@@ -721,7 +721,7 @@ namespace ZALVOLIX.Services.Impl
                     var sample = new MeasurementSample
                     {
                         Value = ReadParameter(recv.Name),
-                        Timestamp = DateTime.Now.ToString("yyyy/MM/dd/ HH:mm:ss"),
+                        Timestamp = DateTime.Now.ToString(TestDefinition.TimestampFormat),
                     };
                     // Safe to dereference because a Result was created for every receive above.
                     recv.Result!.AddSample(sample);

@@ -472,7 +472,7 @@ public sealed class ConfigurationService : IConfigurationService
             Model        = xpump.Attribute("model")?.Value ?? string.Empty,
             EcuText      = xpump.Attribute("text")?.Value ?? string.Empty,
             Chaveta      = xpump.Attribute("chaveta")?.Value ?? string.Empty,
-            Rotation     = xpump.Attribute("rotation")?.Value ?? "right",
+            Rotation     = xpump.Attribute("rotation")?.Value ?? RotationDirection.RightName,
             Info         = xpump.Attribute("info")?.Value ?? string.Empty,
             HasPreInjection = string.Equals(xpump.Attribute("preinjection")?.Value, "true", StringComparison.OrdinalIgnoreCase),
             Is4Cylinder    = string.Equals(xpump.Attribute("cilinders4")?.Value, "true", StringComparison.OrdinalIgnoreCase),
@@ -508,7 +508,7 @@ public sealed class ConfigurationService : IConfigurationService
                 pump.ParametersById[p.MessageId].Add(p);
             }
             // RPM without send="true" — force receive
-            if (pump.ParametersByName.TryGetValue("RPM", out var rpmParam) && !rpmParam.IsReceive)
+            if (pump.ParametersByName.TryGetValue(PumpParameterNames.Rpm, out var rpmParam) && !rpmParam.IsReceive)
             {
                 rpmParam.IsReceive = true;
             }
@@ -523,7 +523,7 @@ public sealed class ConfigurationService : IConfigurationService
                 var tdef = TestDefinition.FromXml(xt);
                 // A test named exactly "WL" is merged into the pump through CombineTestWL and
                 // never appears in Tests.
-                if (tdef.Name == "WL") pump.CombineTestWL(tdef);
+                if (tdef.Name == TestType.Wl) pump.CombineTestWL(tdef);
                 else pump.Tests.Add(tdef);
             }
         }

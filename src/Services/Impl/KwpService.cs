@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using System.Xml.Linq;
 using ZALVOLIX.Infrastructure.Kwp;
 using ZALVOLIX.Infrastructure.Kwp.Packets;
+using ZALVOLIX.Models;
 
 namespace ZALVOLIX.Services.Impl;
 
@@ -93,7 +94,7 @@ public sealed class KwpService : IKwpService
     {
         // "result" stays "0" unless every step succeeds. Failures and cancellation go under "CON
         // ERROR" instead of throwing, so callers must check both keys.
-        var result = new Dictionary<string, string> { ["result"] = "0" };
+        var result = new Dictionary<string, string> { [KlineKeys.Result] = "0" };
         FtdiInterface? kline = null;
 
         try
@@ -115,20 +116,20 @@ public sealed class KwpService : IKwpService
             // Identification text is cut at fixed columns: 12 chars, then 10-char fields at 22, 32
             // and 42. SafeSubstring keeps a short reply from throwing, for example a 30-char text
             // gives "SWV1" only 8 chars.
-            result["ModelReference"] = SafeSubstring(info, 0, 12).Trim();
-            result["DataRecord"]     = SafeSubstring(info, 12, 10).Trim();
-            result["SWV1"]           = SafeSubstring(info, 22, 10).Trim();
+            result[KlineKeys.ModelReference] = SafeSubstring(info, 0, 12).Trim();
+            result[KlineKeys.DataRecord] = SafeSubstring(info, 12, 10).Trim();
+            result[KlineKeys.SwVersion1] = SafeSubstring(info, 22, 10).Trim();
             // The optional fields are added only when the text is longer than 40 or 50 chars, so
             // these keys may be absent from the dictionary.
-            if (info.Length > 40) result["SWV2"]        = SafeSubstring(info, 32, 10).Trim();
-            if (info.Length > 50) result["PumpControl"] = SafeSubstring(info, 42, 10).Trim();
+            if (info.Length > 40) result[KlineKeys.SwVersion2] = SafeSubstring(info, 32, 10).Trim();
+            if (info.Length > 50) result[KlineKeys.PumpControl] = SafeSubstring(info, 42, 10).Trim();
 
             kwp.KeepAlive();
 
             // Read fault codes
             Report(30, "Reading fault codes...");
             var codes = kwp.ReadFaultCodes();
-            result["ErrorCodes"] = codes.Count > 0 ? string.Join(Environment.NewLine, codes) : "No fault codes";
+            result[KlineKeys.Errors] = codes.Count > 0 ? string.Join(Environment.NewLine, codes) : KlineKeys.NoErrors;
             ct.ThrowIfCancellationRequested();
 
             // Version 2 pre-read
@@ -154,7 +155,7 @@ public sealed class KwpService : IKwpService
                 }
             }
             // Invariant culture keeps the decimal point as '.', whatever the UI locale.
-            result["dfi"] = dfiValue.ToString(CultureInfo.InvariantCulture);
+            result[KlineKeys.Dfi] = dfiValue.ToString(CultureInfo.InvariantCulture);
 
             // Read customer change index
             kwp.KeepAlive();
@@ -185,9 +186,9 @@ public sealed class KwpService : IKwpService
             kwp.KeepAlive();
             string serial = ReadEepromString(kwp, [25, 6, 0, 128]);
 
-            result["pumpID"]       = pumpID;
-            result["SerialNumber"] = serial;
-            result["ModelIndex"]   = modelIndex;
+            result[KlineKeys.PumpId] = pumpID;
+            result[KlineKeys.SerialNumber] = serial;
+            result[KlineKeys.ModelIndex] = modelIndex;
 
             // Close session
             Report(95, "Enabling signal and closing session...");
@@ -210,15 +211,15 @@ public sealed class KwpService : IKwpService
 
             // This line is reached only after EndCommunication, so "1" means the whole sequence
             // completed.
-            result["result"] = "1";
+            result[KlineKeys.Result] = "1";
         }
         catch (OperationCanceledException)
         {
-            result["CON ERROR"] = "Cancelled";
+            result[KlineKeys.ConnectError] = "Cancelled";
         }
         catch (Exception ex)
         {
-            result["CON ERROR"] = ex.Message;
+            result[KlineKeys.ConnectError] = ex.Message;
             _log.Error(LogId, $"ReadAllInfo exception: {ex}");
         }
         finally
@@ -256,7 +257,7 @@ public sealed class KwpService : IKwpService
                 Report(100, "Done.");
                 // Fault codes come back one per line, with a fixed text when there are none.
                 // Errors are returned as text starting "Error:" rather than thrown.
-                return codes.Count > 0 ? string.Join(Environment.NewLine, codes) : "No fault codes";
+                return codes.Count > 0 ? string.Join(Environment.NewLine, codes) : KlineKeys.NoErrors;
             }
             catch (Exception ex)
             {
@@ -296,7 +297,7 @@ public sealed class KwpService : IKwpService
                 kwp.EndCommunication();
 
                 Report(100, "Done.");
-                return codes.Count > 0 ? string.Join(Environment.NewLine, codes) : "No fault codes";
+                return codes.Count > 0 ? string.Join(Environment.NewLine, codes) : KlineKeys.NoErrors;
             }
             catch (Exception ex)
             {
