@@ -193,7 +193,7 @@ public sealed partial class StatusDisplayViewModel : ObservableObject
             if (i < 0 || i >= 16) continue;
 
             // Bitzustand extrahieren
-            bool hwValue = i < bits.Length ? bits[i] : false;
+            bool hwValue = i < bits.Length && bits[i];
             var vm = Bits[i];
             vm.IsActive = hwValue;
 

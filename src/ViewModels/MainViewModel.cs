@@ -30,7 +30,7 @@ namespace ZALVOLIX.ViewModels
         public TestPanelViewModel TestPanel { get; } = new();
         public ResultDisplayViewModel ResultDisplay { get; } = new();
         public DfiManageViewModel DfiViewModel { get; }
-        public PumpControlViewModel? PumpControl { get; private set; } = null;
+        public PumpControlViewModel? PumpControl { get; private set; }
         public StatusDisplayViewModel StatusDisplay1 { get; } = new();
         public StatusDisplayViewModel StatusDisplay2 { get; } = new();
 
@@ -310,8 +310,7 @@ namespace ZALVOLIX.ViewModels
             try
             {
                 // Reports are written to the current user's desktop.
-                string outputDir = Path.Combine(
-                    Environment.GetFolderPath(Environment.SpecialFolder.Desktop));
+                string outputDir = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
                 string path = _pdf.GenerateReport(
                     CurrentPump, OperatorName, ClientName, outputDir);
                 _log.Info(LogId, $"Report saved: {path}");

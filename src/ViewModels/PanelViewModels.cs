@@ -115,9 +115,8 @@ public sealed partial class TestPanelViewModel : ObservableObject
 
         // One unchecked phase anywhere switches all on; only when every phase is checked does it
         // switch all off.
-        bool newValue = anyUnchecked;
         foreach (var s in Tests)
-            s.AllPhasesChecked = newValue;
+            s.AllPhasesChecked = anyUnchecked;
     }
 
     #region Methoden für Runtime-Update

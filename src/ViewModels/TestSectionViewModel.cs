@@ -24,7 +24,7 @@ public sealed partial class TestSectionViewModel : ObservableObject
     private bool _suppressCascade;
 
     // Source model back-reference.
-    internal ZALVOLIX.Models.TestDefinition? Source { get; set; }
+    internal TestDefinition? Source { get; set; }
 
     // Called by PhaseCardViewModel.EnabledChanged to keep the header in sync.
     internal void OnChildEnabledChanged(PhaseCardViewModel _)

@@ -616,13 +616,12 @@ public sealed class PcanAdapter : ICanService, IDisposable
     {
         // Both forms give a 12-bit result from 0 to 4095. For example, type 0/1 turns 0x2E, 0xE0
         // into 750, and type 2 turns 0x02, 0xEE into 750.
-        int decoded = param.Type switch
+        return param.Type switch
         {
             0 or 1 => (data[param.ByteH] << 4) | (data[param.ByteL] >> 4),
             2 => ((data[param.ByteH] & 0x0F) << 8) | data[param.ByteL],
             _ => 0,
         };
-        return decoded;
     }
 
     /// <summary>

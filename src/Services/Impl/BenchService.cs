@@ -350,8 +350,6 @@ namespace ZALVOLIX.Services.Impl
 
             _memoryRequestTask = Task.Run(async () =>
             {
-                CanBusParameter? memReqParam = null;
-
                 using var timer = new PeriodicTimer(TimeSpan.FromMilliseconds(intervalMs));
                 try
                 {
@@ -359,12 +357,10 @@ namespace ZALVOLIX.Services.Impl
                     {
                         // Looked up on every tick, so a pump switched during a run is used from
                         // the next tick on.
-                        if (_activePump?.ParametersByName.TryGetValue(PumpParameterNames.MemoryRequest, out memReqParam) == true)
+                        if (_activePump?.ParametersByName.TryGetValue(PumpParameterNames.MemoryRequest, out var memReqParam) == true)
                         {
                             _can.SendMessageById(memReqParam.MessageId);
                         }
-
-                        memReqParam = null; // reset for next iteration
                     }
                 }
                 catch (OperationCanceledException) { }
@@ -488,7 +484,7 @@ namespace ZALVOLIX.Services.Impl
 
                 bool wasInterrupted = _cts.Token.IsCancellationRequested;
                 // An interrupted run is always reported as not passed.
-                TestFinished?.Invoke(wasInterrupted, wasInterrupted ? false : overallSuccess);
+                TestFinished?.Invoke(wasInterrupted, !wasInterrupted && overallSuccess);
             }
             catch (OperationCanceledException)
             {

@@ -131,9 +131,9 @@ public sealed class ConfigurationService : IConfigurationService
         var result = new List<string>();
         // pumps.xml takes precedence, and config.xml is read only when pumps.xml does not exist.
         // With neither file the result is empty.
-        string path = File.Exists(PumpsXml) ? PumpsXml
+        string? path = File.Exists(PumpsXml) ? PumpsXml
                     : File.Exists(ConfigXml) ? ConfigXml
-                    : null!;
+                    : null;
         if (path is null) return result;
         try
         {
@@ -149,9 +149,9 @@ public sealed class ConfigurationService : IConfigurationService
 
     public PumpDefinition? LoadPump(string pumpId)
     {
-        string path = File.Exists(PumpsXml) ? PumpsXml
+        string? path = File.Exists(PumpsXml) ? PumpsXml
                     : File.Exists(ConfigXml) ? ConfigXml
-                    : null!;
+                    : null;
         if (path is null) return null;
         try
         {
@@ -390,7 +390,7 @@ public sealed class ConfigurationService : IConfigurationService
             {
                 var sc = SensorConfiguration.FromXml(xel);
                 // Sensors are keyed by their number, so a repeated number keeps the last one read.
-                _settings.Sensors[(int)sc.Number] = sc;
+                _settings.Sensors[sc.Number] = sc;
             }
         }
         catch (Exception ex) { _log.Error(LogId, "LoadSensors failed: " + ex.Message); }
@@ -488,8 +488,8 @@ public sealed class ConfigurationService : IConfigurationService
         // leaves LockAngle at its default.
         if (!string.IsNullOrEmpty(lockAngle) &&
             double.TryParse(lockAngle.Replace(',', '.'),
-                            System.Globalization.NumberStyles.Float,
-                            System.Globalization.CultureInfo.InvariantCulture,
+                            NumberStyles.Float,
+                            CultureInfo.InvariantCulture,
                             out double la))
         {
             pump.LockAngle = la;
@@ -504,7 +504,7 @@ public sealed class ConfigurationService : IConfigurationService
                 var p = CanBusParameter.FromXml(xp);
                 pump.ParametersByName[p.Name] = p;
                 if (!pump.ParametersById.ContainsKey(p.MessageId))
-                    pump.ParametersById[p.MessageId] = new System.Collections.Generic.List<CanBusParameter>();
+                    pump.ParametersById[p.MessageId] = new List<CanBusParameter>();
                 pump.ParametersById[p.MessageId].Add(p);
             }
             // RPM without send="true" — force receive
@@ -591,8 +591,8 @@ public sealed class ConfigurationService : IConfigurationService
         {
             var el = root.Element(name);
             if (el != null && double.TryParse(el.Value,
-                    System.Globalization.NumberStyles.Float,
-                    System.Globalization.CultureInfo.InvariantCulture, out double v))
+                    NumberStyles.Float,
+                    CultureInfo.InvariantCulture, out double v))
                 assign(v);
         }
         catch { }

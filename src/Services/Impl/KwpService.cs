@@ -511,8 +511,7 @@ public sealed class KwpService : IKwpService
             if (bytes == null || bytes.Count < 2) return 0;
             // The pointer stored at 0x9FFE is little-endian, plus 3. For example 0x10, 0x20 gives
             // 0x2013. An overflow past 0xFFFF wraps.
-            var addr = (ushort)((bytes[1] << 8 | bytes[0]) + 3);
-            return addr;
+            return (ushort)((bytes[1] << 8 | bytes[0]) + 3);
         }
     }
 
