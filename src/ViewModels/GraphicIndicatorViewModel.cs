@@ -69,11 +69,11 @@ public sealed partial class GraphicIndicatorViewModel : ObservableObject
         if (toleranceValue <= 0)
         { ProgressPercent = 50; return; }
 
-        // D is the margin on each side that leaves the tolerance band at 60% of the bar. Expected
-        // 10 and tolerance 1 give D = 2/3 and a bar from about 8.33 to 11.67.
-        var D = (100.0 * toleranceValue / 60 - toleranceValue) / 2;
-        var minVal = ExpectedValue - Tolerance - D;
-        var maxVal = ExpectedValue + Tolerance + D;
+        // The margin on each side leaves the tolerance band at 60% of the bar. Expected 10 and
+        // tolerance 1 give a margin of 2/3 and a bar from about 8.33 to 11.67.
+        var margin = (100.0 * toleranceValue / 60 - toleranceValue) / 2;
+        var minVal = ExpectedValue - Tolerance - margin;
+        var maxVal = ExpectedValue + Tolerance + margin;
 
         var range = maxVal - minVal;
         if (range <= 0) { ProgressPercent = 50; return; }

@@ -175,17 +175,17 @@ namespace ZALVOLIX.Services.Impl
             double capped = Math.Min(rpm, _config.Settings.SecurityRpmLimit);
             // The cast truncates, so 1499.9 RPM is looked up as 1499. A negative request is not
             // raised to zero here.
-            double milliVolts = RpmVoltageRelation.VoltageForRpm(
+            double volts = RpmVoltageRelation.VoltageForRpm(
                 (int)capped, _config.Settings.Relations);
 
             // The RPM parameter holds the drive voltage, not the speed.
-            SetParameter(BenchParameterNames.Rpm, milliVolts);
+            SetParameter(BenchParameterNames.Rpm, volts);
             // If RPM is not configured, SetParameter wrote nothing and frame 0x0A is sent with
             // whatever it already holds.
             SendParameters(_config.Bench.ParametersByName.TryGetValue(BenchParameterNames.Rpm, out var rpmParam)
                 ? rpmParam.MessageId : 0x0A);
 
-            _log.Debug(LogId, $"SetRpm({capped}) → voltage={milliVolts:F3}V");
+            _log.Debug(LogId, $"SetRpm({capped}) → voltage={volts:F3}V");
         }
 
         public bool SetTemperatureSetpoint(double setpointCelsius, double toleranceCelsius)
@@ -746,7 +746,7 @@ namespace ZALVOLIX.Services.Impl
         ///   1. Measure the phase once.
         ///   2. If the first receive's average is within tolerance of its target,
         ///      report its pass state.
-        ///   3. Otherwise compute sendDfi from the target, the measured displacement
+        ///   3. Otherwise compute sendDfi from the target, the model's offset from the measurement
         ///      and the last error, clamp it to ±1.45, write it, condition and
         ///      measure again until within tolerance or cancelled.
         /// </summary>
@@ -770,10 +770,10 @@ namespace ZALVOLIX.Services.Impl
             double initialDfi = ReadParameter("dfi");
 
             // displacement (mm³) = 15.5 × dfi(°) + 32.3
-            double movingDfis  = 15.5d * initialDfi + 32.3d;
+            double modelDisplacement = 15.5d * initialDfi + 32.3d;
             // The offset between the model and the measured delivery is taken once and kept for
             // every pass.
-            double displacement = movingDfis - target.Result.Average;
+            double modelOffset  = modelDisplacement - target.Result.Average;
             double lastError    = 0d;
 
             // There is no limit on passes. Only reaching tolerance or cancellation ends the loop.
@@ -783,7 +783,7 @@ namespace ZALVOLIX.Services.Impl
                     break;
 
                 // Inverse of the model above, with the last residual error added as a correction.
-                double sendDfi = (target.Value + displacement - 32.3d + lastError) / 15.5d;
+                double sendDfi = (target.Value + modelOffset - 32.3d + lastError) / 15.5d;
 
                 // Physical envelope: ±1.45 °.
                 sendDfi = Math.Clamp(sendDfi, -1.45d, 1.45d);
