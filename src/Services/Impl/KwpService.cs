@@ -4,58 +4,11 @@ using System.Globalization;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Xml.Linq;
 using ZALVOLIX.Infrastructure.Kwp;
 using ZALVOLIX.Infrastructure.Kwp.Packets;
 using ZALVOLIX.Models;
 
 namespace ZALVOLIX.Services.Impl;
-
-/// <summary>
-/// XPath-style element lookup for XDocument.
-/// Replaces System.Xml.XmlDocument.SelectSingleNode() in .NET Core.
-/// </summary>
-internal static class XDocumentExtensions
-{
-    internal static XElement? XPathSelectElement(this XDocument doc, string xpath)
-    {
-        try
-        {
-            // Supports only plain child steps and [@attr='value'] filters. A leading step that
-            // matches the root name is skipped.
-            var parts = xpath.TrimStart('/').Split('/');
-            var current = doc.Root;
-            // Without this, a path like "/Root/Item" would look for a child named Root under the
-            // root itself.
-            int start = (parts.Length > 0 && current?.Name.LocalName == parts[0]) ? 1 : 0;
-            for (int i = start; i < parts.Length; i++)
-            {
-                if (current == null) return null;
-                var part = parts[i];
-                var bracket = part.IndexOf('[');
-                if (bracket < 0) { current = current.Element(part); continue; }
-                var name = part.Substring(0, bracket);
-                var condStr = part.Substring(bracket + 1, part.Length - bracket - 2);
-                if (condStr.StartsWith("@"))
-                {
-                    var eq = condStr.IndexOf('=');
-                    var attr = condStr.Substring(1, eq - 1);
-                    var val = condStr.Substring(eq + 1).Trim('\'', '"');
-                    var candidates = current.Elements(name);
-                    // Picks the first child whose attribute equals the value exactly. If none
-                    // matches, the lookup ends with null.
-                    current = null;
-                    foreach (var c in candidates)
-                        if (c.Attribute(attr)?.Value == val) { current = c; break; }
-                }
-            }
-            // Any parse error, such as a filter without '=' or a missing ']', gives null instead
-            // of throwing.
-            return current;
-        }
-        catch { return null; }
-    }
-}
 
 /// <summary>
 /// KW1281 service implementation.
