@@ -406,7 +406,7 @@ public sealed class KwpService : IKwpService
             byte dfiCopy = (byte)(0 - (byte)dfiSbyte);
 
             // Write
-            var writeResponse = kwp.SendCustom([26, 2, 0, 68, (byte)dfiSbyte, dfiCopy, 3]);
+            kwp.SendCustom([26, 2, 0, 68, (byte)dfiSbyte, dfiCopy, 3]);
             kwp.KeepAlive();
 
             // Verify write — read EEPROM at 0x44 to confirm DFI was programmed
