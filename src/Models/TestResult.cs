@@ -61,7 +61,7 @@ public class TestResult
         // bound can round inside it.
         Average = System.Math.Round(sum / Samples.Count, 2);
 
-        if (TestType == "UP")
+        if (TestType == Models.TestType.Up)
         {
             // UP and PFP scale the tolerance band outward by the extension factor. For example,
             // expected 10, tolerance 1 and extension 0.08 give 8.28 to 11.88.
@@ -69,7 +69,7 @@ public class TestResult
             var lowerBound = (expected - tolerance) * (1.0 - upExtension);
             Passed = Average >= lowerBound && Average <= upperBound;
         }
-        else if (TestType == "PFP")
+        else if (TestType == Models.TestType.Pfp)
         {
             var upperBound = (expected + tolerance) * (1.0 + pfpExtension);
             var lowerBound = (expected - tolerance) * (1.0 - pfpExtension);

@@ -518,7 +518,7 @@ public sealed class ConfigurationService : IConfigurationService
         var xtests = xpump.Element("Tests");
         if (xtests != null)
         {
-            foreach (var xt in xtests.Elements("Test"))
+            foreach (var xt in xtests.Elements(TestDefinition.XmlTest))
             {
                 var tdef = TestDefinition.FromXml(xt);
                 // A test named exactly "WL" is merged into the pump through CombineTestWL and
