@@ -8,7 +8,7 @@ namespace ZALVOLIX.ViewModels;
 /// <summary>
 /// ViewModel for DFI management via K-Line protocol.
 /// Handles reading and writing DFI values to/from the ECU connected
-/// through a K-Line adapter using KWP2000 communication.
+/// through a K-Line adapter using KW1281 communication.
 /// </summary>
 public sealed partial class DfiManageViewModel : ObservableObject
 {
