@@ -91,7 +91,7 @@ public class SensorConfiguration
     /// All exceptions from assign are swallowed, so one bad field never aborts loading the rest of
     /// the sensor.
     /// </summary>
-    private static void TryParse(string? value, System.Action<string> assign)
+    private static void TryParse(string? value, Action<string> assign)
     {
         if (!string.IsNullOrEmpty(value))
         {

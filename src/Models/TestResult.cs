@@ -59,7 +59,7 @@ public class TestResult
 
         // Rounding to two decimals happens before the bound checks, so a value just outside a
         // bound can round inside it.
-        Average = System.Math.Round(sum / Samples.Count, 2);
+        Average = Math.Round(sum / Samples.Count, 2);
 
         if (TestType == Models.TestType.Up)
         {
@@ -78,7 +78,7 @@ public class TestResult
         else
         {
             // Any other type uses a plain symmetric band of expected ± tolerance.
-            Passed = System.Math.Abs(Average - expected) <= tolerance;
+            Passed = Math.Abs(Average - expected) <= tolerance;
         }
     }
 

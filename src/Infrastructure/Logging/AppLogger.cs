@@ -49,7 +49,7 @@ public sealed class AppLogger : IAppLogger
         {
             // A log failure is never surfaced to the caller; fall back to the
             // console.
-            System.Console.WriteLine($"[{tag}] {source}: {message}");
+            Console.WriteLine($"[{tag}] {source}: {message}");
         }
     }
 
