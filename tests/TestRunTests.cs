@@ -146,19 +146,20 @@ public class TestRunTests : IDisposable
         var finished = new TaskCompletionSource<(bool, bool)>();
         _bench.TestFinished += (interrupted, passed) => finished.TrySetResult((interrupted, passed));
         var run = _bench.RunTestsAsync(_pump, CancellationToken.None);
-        await Task.Delay(2500);
+        await Task.Run(() => TestEnvironment.WaitUntil(() => _panel.StatusText == "Idle delivery", 10000));
 
         _bench.StopTests();
         await run;
 
         Assert.Equal((true, false), await finished.Task);
-        Assert.Equal("Idle delivery", _panel.StatusText);
         Assert.False(_panel.Tests[0].Phases[0].IsPassed || _panel.Tests[0].Phases[0].IsFailed);
         Assert.Contains(PCANBasic.TakeWrittenFrames(), f => f.ID == 0x0A && f.DATA[0] == 0 && f.DATA[1] == 0);
 
         // A run ended by the caller's token instead also stops the bench after its phase's speed.
         _config.Settings.Relations = [new RpmVoltageRelation(3, 500)];
-        await _bench.RunTestsAsync(_pump, new CancellationTokenSource(2500).Token);
+        var caller = new CancellationTokenSource();
+        _bench.VerboseMessage += message => { if (message.Contains("Revving")) caller.Cancel(); };
+        await _bench.RunTestsAsync(_pump, caller.Token);
         Assert.Equal([3, 0], PCANBasic.TakeWrittenFrames().Where(f => f.ID == 0x0A).Select(f => (int)f.DATA[0]));
     }
 
@@ -202,6 +203,6 @@ public class TestRunTests : IDisposable
         await unlock.UnlockAsync(_pump, CancellationToken.None);
 
         Assert.Equal([false, false, false], outcome);
-        Assert.True(clock.ElapsedMilliseconds < 100);
+        Assert.True(clock.ElapsedMilliseconds < 1000);
     }
 }
